@@ -1,0 +1,24 @@
+namespace WelreRel.DotNetAgent.Trackers.http
+{
+    using WelreRel.DotNetAgent.BasicTypes;
+    using WelreRel.DotNetAgent.BasicTypes.Managers;
+    using WelreRel.DotNetAgent.BasicTypes.Sequences;
+
+    /// <summary>
+    /// Same as the HTTP tracker, but the name carries a "[Page_load] " prefix.
+    /// </summary>
+    public class DelegateProxyCallbackHttpTracker : HttpRequestTracker
+    {
+        public DelegateProxyCallbackHttpTracker(ISequence sequence, IJointPointSignature signature, IMetricManager metricManager)
+            : base(sequence, signature, metricManager)
+        {
+        }
+
+        public override string GetFormattedMethodName()
+        {
+            var sig = base.GetFormattedMethodName();
+            sig = "[Page_load] " + sig;
+            return sig;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelreRel.DotNetAgent.Metrics.MetricData
+{
+    public class CountMetricData
+    {
+        public CountMetricData()
+        {
+        }
+    }
+}

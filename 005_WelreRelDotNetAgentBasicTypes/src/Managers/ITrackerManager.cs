@@ -1,0 +1,10 @@
+using WelreRel.DotNetAgent.BasicTypes.Trackers;
+
+namespace WelreRel.DotNetAgent.BasicTypes.Managers
+{
+    public interface ITrackerManager
+    {
+        ITrackerFactory TrackerFactory { get; }
+    }
+   
+}

@@ -1,0 +1,9 @@
+namespace WelreRel.DotNetAgent.Sequences
+{
+	/// <summary>
+	/// Has no members.
+	/// </summary>
+	public class SequenceTrackContainer
+	{
+	}
+}
