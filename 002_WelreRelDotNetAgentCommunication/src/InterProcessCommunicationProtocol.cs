@@ -58,7 +58,7 @@ namespace WelreRel.DotNetAgent.Communication
 
                     AgentLogger.Instance.Log.InfoFormat("Response from service is {0}", responseObj);
                     
-                    // The connection response is always CONNECT_OK for this protocol, whatever the
+                    // The connection response is always Success for this protocol, whatever the
                     // service returns.
                     responseCode = this.ResponseManager.ConnectionResponse(responseObj);
 

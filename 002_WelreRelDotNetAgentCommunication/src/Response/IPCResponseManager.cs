@@ -23,12 +23,12 @@ namespace WelreRel.DotNetAgent.Communication.Response
 
         public override IResponseCode ConnectionResponse(object responseObj)
         {
-            return this.GetResponseCode(ResponseCodeType.CONNECT_OK);
+            return this.GetResponseCode(ResponseCodeType.Success);
         }
 
         /// <summary>
         /// Uses the service's response code when the JSON holds one that maps to a known code;
-        /// otherwise, including for non-object JSON, falls back to CONNECT_OK.
+        /// otherwise, including for non-object JSON, falls back to Success.
         /// </summary>
         public override IResponseCode SendResponse(object response)
         {
@@ -53,7 +53,7 @@ namespace WelreRel.DotNetAgent.Communication.Response
             {
                 AgentLogger.Instance.Log.Debug("var responseObjDict = responseObj as Hashtable is null");
             }
-            return this.GetResponseCode(ResponseCodeType.CONNECT_OK);
+            return this.GetResponseCode(ResponseCodeType.Success);
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace WelreRel.DotNetAgent.Communication {
                         // Only server-down or not-connected replies are retried. Any other code,
                         // including error codes, counts as connected.
                         if (commStatus.Status.CodeType == ResponseCodeType.AppServerDown ||
-                            commStatus.Status.CodeType == ResponseCodeType.AgentNotConnected) {
+                            commStatus.Status.CodeType == ResponseCodeType.NoConnection) {
                                 
                             try {
                                 ReConnect(ref counter, ref sleepTime);
@@ -158,7 +158,7 @@ namespace WelreRel.DotNetAgent.Communication {
 
         private bool CanReConnect(ICommunicationStatus commStatus) {
             return commStatus.Status.CodeType == ResponseCodeType.AppServerDown ||
-                   commStatus.Status.CodeType == ResponseCodeType.AgentNotConnected;
+                   commStatus.Status.CodeType == ResponseCodeType.NoConnection;
         }
 
         public void RefreshConfiguration() {
