@@ -136,11 +136,18 @@ namespace WelreRel.DotNetAgent.Util.Config
             DotNetAgentConfig other = agentConfig as DotNetAgentConfig;
             if (other != null)
             {
-                properties = new StringDictionary();
+                // The other's file values are laid over these, so a configuration made from the
+                // collector's values alone keeps the host, port and keys read from this file.
+                StringDictionary merged = new StringDictionary();
+                foreach (string key in properties.Keys)
+                {
+                    merged[key] = properties[key];
+                }
                 foreach (string key in other.properties.Keys)
                 {
-                    properties[key] = other.properties[key];
+                    merged[key] = other.properties[key];
                 }
+                properties = merged;
                 standard = new Dictionary<string, object>(other.standard);
             }
             else

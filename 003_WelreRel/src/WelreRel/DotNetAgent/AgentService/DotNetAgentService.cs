@@ -245,7 +245,7 @@ namespace WelreRel.DotNetAgent.AgentService {
                 // still go out every interval.
                 Send(null, null);
 
-                Thread.Sleep(configManager.CurrentConfig.DataCollectionInterval);
+                Thread.Sleep((int)configManager.CurrentConfig.DataCollectionInterval);
             }
         }
         #endregion
