@@ -37,6 +37,8 @@ namespace WelreRel.DotNetAgent
             AgentLogger.Instance.Log.CriticalError("httpApplication is null in init in agentmodule.");
             return;
         }
+        context.BeginRequest += new EventHandler(context_BeginRequest);
+        context.EndRequest += new EventHandler(context_EndRequest);
         context.Error += new EventHandler(context_Error);
         if (!initLog)
         {

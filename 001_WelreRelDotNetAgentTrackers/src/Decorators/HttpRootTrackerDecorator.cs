@@ -10,13 +10,17 @@ namespace WelreRel.DotNetAgent.Trackers.Decorators
 	/// Root of a web transaction; supplies the sequence name under which the wrapped tracker's
 	/// metrics are grouped.
 	/// </summary>
-	public class HttpRootTrackerDecorator : TrackerDecorator, IRootTracker
+	public class HttpRootTrackerDecorator : TrackerDecorator, IRootTracker, IHttpTracker
 	{
 		#region IRootTracker methods and properties
 		
 		public string SequenceName { get; protected set; }
 
 		public ITracker Tracker { get { return this.rootTracker; } }
+
+		public WelreRel.DotNetAgent.BasicTypes.Http.IHttpRequest HttpRequest { get { return ((IHttpTracker)this.rootTracker).HttpRequest; } }
+
+		public object HttpResponse { get { return ((IHttpTracker)this.rootTracker).HttpResponse; } }
 
 		#endregion
 		

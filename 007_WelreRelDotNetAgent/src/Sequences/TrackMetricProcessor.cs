@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using WelreRel.DotNetAgent.BasicTypes.Logging;
 using WelreRel.DotNetAgent.BasicTypes.Sequences;
-using WelreRel.DotNetAgent.BasicTypes.Transactions;
 using WelreRel.DotNetAgent.Logging;
 using WelreRel.DotNetAgent.BasicTypes.Trackers;
 using WelreRel.DotNetAgent.BasicTypes.Config;
