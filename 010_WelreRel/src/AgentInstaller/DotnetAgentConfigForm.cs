@@ -240,6 +240,7 @@ namespace AgentInstaller
             resources.ApplyResources(this.button_logdir, "button_logdir");
             this.button_logdir.Name = "button_logdir";
             this.button_logdir.UseVisualStyleBackColor = true;
+            this.button_logdir.Click += new System.EventHandler(this.button_logdir_Click);
             // 
             // enableLogsCheckBox
             // 
@@ -366,6 +367,7 @@ namespace AgentInstaller
             this.checkBoxEnableSlowTransaction.CheckState = System.Windows.Forms.CheckState.Checked;
             this.checkBoxEnableSlowTransaction.Name = "checkBoxEnableSlowTransaction";
             this.checkBoxEnableSlowTransaction.UseVisualStyleBackColor = true;
+            this.checkBoxEnableSlowTransaction.CheckedChanged += new System.EventHandler(this.checkBoxEnableSlowTransaction_CheckedChanged);
             // 
             // textBoxApdexThreshold
             // 
