@@ -26,6 +26,9 @@ namespace WelreRel.DotNetAgent.Logging
 
         private static readonly AgentLogger instance = new AgentLogger();
 
+        private static readonly string ProcessLogFileName = string.Format("apminsight_{0}_{1}.log",
+            Process.GetCurrentProcess().ProcessName, Process.GetCurrentProcess().Id);
+
         private readonly BlockingCollection<string> queue = new BlockingCollection<string>();
         private readonly Thread logThread;
         private volatile int logLevel = GetLogLevel(BasicTypesConstants.LOG_LEVEL_DV);
@@ -65,8 +68,7 @@ namespace WelreRel.DotNetAgent.Logging
             get
             {
                 string dir = string.IsNullOrEmpty(logDir) ? Path.Combine(AgentUtility.GetAppPath(), "logs") : logDir;
-                Process process = Process.GetCurrentProcess();
-                return Path.Combine(dir, string.Format("apminsight_{0}_{1}.log", process.ProcessName, process.Id));
+                return Path.Combine(dir, ProcessLogFileName);
             }
         }
 

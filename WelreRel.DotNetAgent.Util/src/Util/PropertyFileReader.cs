@@ -25,15 +25,23 @@ namespace WelreRel.DotNetAgent.Util
             StringDictionary properties = new StringDictionary();
             foreach (string line in File.ReadAllLines(path))
             {
-                string text = line.Trim();
-                int index = text.IndexOf('=');
-                if (text.StartsWith("#") || index <= 0)
+                string key = KeyOf(line);
+                if (key != null)
                 {
-                    continue;
+                    properties[key] = line.Substring(line.IndexOf('=') + 1).Trim();
                 }
-                properties[text.Substring(0, index).Trim()] = text.Substring(index + 1).Trim();
             }
             return new PropertyFileReader(properties);
+        }
+
+        /// <summary>
+        /// The key of a key=value line; null for a comment or a line without one.
+        /// </summary>
+        internal static string KeyOf(string line)
+        {
+            string text = line.Trim();
+            int index = text.IndexOf('=');
+            return text.StartsWith("#") || index <= 0 ? null : text.Substring(0, index).Trim();
         }
 
         public string GetStringProperty(string key, string defaultValue)

@@ -41,14 +41,8 @@ namespace WelreRel.DotNetAgent.Util
             HashSet<string> written = new HashSet<string>();
             for (int i = 0; i < lines.Count; i++)
             {
-                string text = lines[i].Trim();
-                int index = text.IndexOf('=');
-                if (text.StartsWith("#") || index <= 0)
-                {
-                    continue;
-                }
-                string key = text.Substring(0, index).Trim();
-                if (values.ContainsKey(key))
+                string key = PropertyFileReader.KeyOf(lines[i]);
+                if (key != null && values.ContainsKey(key))
                 {
                     lines[i] = key + "=" + values[key];
                     written.Add(key);
