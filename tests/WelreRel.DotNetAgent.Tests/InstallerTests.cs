@@ -21,13 +21,23 @@ namespace WelreRel.DotNetAgent.Tests
             Assert.True(task.Wait(30000), "the custom action did not finish (a message box is open)");
         }
 
-        [Fact]
-        public void CommitRegistersTheProfilerUnderTheTargetDir()
+        /// <summary>
+        /// Puts the regsvr32 stand-in on PATH, for this process and the ones it starts, with a new
+        /// file to record its calls in.
+        /// </summary>
+        internal static string RecordRegsvr32()
         {
             string stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "regsvr32"));
             string record = Path.GetTempFileName();
             Environment.SetEnvironmentVariable("PATH", stub + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("REGSVR32_LOG", record);
+            return record;
+        }
+
+        [Fact]
+        public void CommitRegistersTheProfilerUnderTheTargetDir()
+        {
+            string record = RecordRegsvr32();
             string target = Path.Combine(Path.GetTempPath(), "agent target");
 
             Run((installer, state) => { installer.Install(state); installer.Commit(state); }, "TARGETDIR=" + target + "\\");

@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using WelreRel.DotNetAgent.AgentService;
 using WelreRel.DotNetAgent.BasicTypes;
@@ -198,6 +200,48 @@ namespace WelreRel.DotNetAgent.Tests
             Assert.Equal(0.8, (double)config["apdex.threshold"], 3);
             Assert.Equal("mine", config["my.key"]);
             Assert.Equal("localhost", config["apm.host"]);
+        }
+
+        private static void Run(string file, string arguments)
+        {
+            Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }).WaitForExit();
+        }
+
+        /// <summary>
+        /// The WCF host answers its base address with its help page while it is open.
+        /// </summary>
+        private static bool HostAnswers()
+        {
+            try
+            {
+                new WebClient().DownloadString("http://localhost:8000/AgentService/" + (IntPtr.Size == 8 ? "x64" : "x86"));
+                return true;
+            }
+            catch (WebException)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
+        public void WindowsServiceStartCopiesTheConfAndOpensTheHostAndStopClosesItAndUnregisters()
+        {
+            string record = InstallerTests.RecordRegsvr32();
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WelreRel.DotNetAgent.WindowsService.exe");
+            string value = "service.test=" + Guid.NewGuid();
+            File.Copy(Conf(1, value), Path.Combine(Path.GetDirectoryName(exe), "DotNetAgent", "apminsight.conf"), true);
+            string lockFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock");
+
+            Run("mono-service", "-l:" + lockFile + " \"" + exe + "\"");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(lockFile) && HostAnswers(), 30000), "the WCF host did not open");
+            Assert.Contains(value, File.ReadAllLines(AgentUtility.GetConfigPath()));
+
+            File.WriteAllText(InfoFile, "instance_id=1");
+            Run("kill", File.ReadAllText(lockFile).Trim());
+            Assert.True(SpinWait.SpinUntil(() => !File.Exists(lockFile), 30000), "the service did not stop");
+            Assert.False(HostAnswers());
+            Assert.False(File.Exists(InfoFile));
+            Assert.Equal("-u -s \"" + Path.Combine(Path.GetDirectoryName(exe), "DotNetAgent\\ClrProfilerAgent.dll") + "\"", File.ReadAllText(record).Trim());
         }
     }
 }
