@@ -214,7 +214,10 @@ namespace WelreRel.DotNetAgent.Tests
         {
             try
             {
-                new WebClient().DownloadString("http://localhost:8000/AgentService/" + (IntPtr.Size == 8 ? "x64" : "x86"));
+                using (WebClient client = new WebClient())
+                {
+                    client.DownloadString("http://localhost:8000/AgentService/" + (IntPtr.Size == 8 ? "x64" : "x86"));
+                }
                 return true;
             }
             catch (WebException)
@@ -228,8 +231,9 @@ namespace WelreRel.DotNetAgent.Tests
         {
             string record = InstallerTests.RecordRegsvr32();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WelreRel.DotNetAgent.WindowsService.exe");
+            string folder = Path.GetDirectoryName(exe);
             string value = "service.test=" + Guid.NewGuid();
-            File.Copy(Conf(1, value), Path.Combine(Path.GetDirectoryName(exe), "DotNetAgent", "apminsight.conf"), true);
+            File.Copy(Conf(1, value), Path.Combine(folder, "DotNetAgent", "apminsight.conf"), true);
             string lockFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock");
 
             Run("mono-service", "-l:" + lockFile + " \"" + exe + "\"");
@@ -241,7 +245,7 @@ namespace WelreRel.DotNetAgent.Tests
             Assert.True(SpinWait.SpinUntil(() => !File.Exists(lockFile), 30000), "the service did not stop");
             Assert.False(HostAnswers());
             Assert.False(File.Exists(InfoFile));
-            Assert.Equal("-u -s \"" + Path.Combine(Path.GetDirectoryName(exe), "DotNetAgent\\ClrProfilerAgent.dll") + "\"", File.ReadAllText(record).Trim());
+            Assert.Equal("-u -s \"" + Path.Combine(folder, "DotNetAgent\\ClrProfilerAgent.dll") + "\"", File.ReadAllText(record).Trim());
         }
     }
 }
