@@ -26,21 +26,24 @@ namespace WelreRel.DotNetAgent.Trackers
 				if (adapter.SelectCommand != null) {
 					this.CommandText = adapter.SelectCommand.CommandText;
 					this.CommandType = adapter.SelectCommand.CommandType;
+					this.ConnectionString = adapter.SelectCommand.Connection != null ? adapter.SelectCommand.Connection.ConnectionString : null;
 				} else if (adapter.InsertCommand != null) {
 					this.CommandText = adapter.InsertCommand.CommandText;
 					this.CommandType = adapter.InsertCommand.CommandType;
+					this.ConnectionString = adapter.InsertCommand.Connection != null ? adapter.InsertCommand.Connection.ConnectionString : null;
 				}
 				else if (adapter.UpdateCommand != null) {
 					this.CommandText = adapter.UpdateCommand.CommandText;
 					this.CommandType = adapter.UpdateCommand.CommandType;
+					this.ConnectionString = adapter.UpdateCommand.Connection != null ? adapter.UpdateCommand.Connection.ConnectionString : null;
 				}
 				else
 					AgentLogger.Instance.Log.Error("DataAdapter... ");
 				// Runs even when no command was found, so QueryInfo is built from a null
 				// CommandText.
 				this.QueryInfo = db.QueryInfo.CreateQueryInfo(this.CommandText, this.CommandType, false);
-				// ConnectionString is never assigned here, so CreateConnectionInfo receives null
-				// and returns null.
+				// ConnectionString stays null when the command has no connection, and
+				// CreateConnectionInfo then returns null.
 				this.ConnectionInfo = db.ConnectionInfo.CreateConnectionInfo(this.ConnectionString);
 				AgentLogger.Instance.Log.DebugFormat("sqlTraceT is {0}.",sqlTraceT.ToString());
 				// Formatted before sqlTraceT is assigned, which is fine because the name does not

@@ -79,10 +79,10 @@ namespace WelreRel.DotNetAgent.Trackers
 			AgentLogger.Instance.Log.DebugFormat("Finish tracker: {0}",this.Signature.MethodName);
 			this.EndTime  = DateTime.UtcNow;
 			this.Duration = this.EndTime - this.StartTime;
-			// Clamped at the parent's duration to avoid a negative exclusive time: parent 100 ms
-			// with children 120 ms gives 100 ms, not -20.
+			// Clamped at zero to avoid a negative exclusive time: parent 100 ms with children
+			// 120 ms gives 0, not -20.
 			if (this.ChildDuration > this.Duration)
-				this.ExclusiveDuration = this.Duration;
+				this.ExclusiveDuration = TimeSpan.Zero;
 			else
 				this.ExclusiveDuration = this.Duration - this.ChildDuration;
 		}

@@ -65,7 +65,7 @@ namespace WelreRel.DotNetAgent.Trackers
 
             // This line is reached when no kind matched or creation threw. The message says a
             // default tracker was created, but the method returns null.
-            AgentLogger.Instance.Log.WarnFormat("default tracker created.. {0} - {1}", jointPointSignature.ThisObject.GetType().ToString(), jointPointSignature.MethodName);
+            AgentLogger.Instance.Log.WarnFormat("default tracker created.. {0} - {1}", jointPointSignature.ThisObject != null ? jointPointSignature.ThisObject.GetType().ToString() : "null", jointPointSignature.MethodName);
             return null;
         }
 
@@ -213,7 +213,7 @@ namespace WelreRel.DotNetAgent.Trackers
             {
                 result = true;
             }
-            else if (thisObject.GetType().ToString().Contains("CallHandlerExecutionStep"))
+            else if (thisObject != null && thisObject.GetType().ToString().Contains("CallHandlerExecutionStep"))
             {
                 result = true;
             }

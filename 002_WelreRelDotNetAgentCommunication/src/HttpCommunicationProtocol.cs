@@ -100,6 +100,10 @@ namespace WelreRel.DotNetAgent.Communication
             StringBuilder uri = new StringBuilder(ARH).Append("connect");
             GenerateQueryString(uri);
             AgentUrlBuilder url = GetAgentBuilder(uri);
+            if (url == null)
+            {
+                return new CommunicationStatus(ResponseManager.GetResponseCode(ResponseCodeType.NoConnection), null);
+            }
             AgentLogger.Instance.Log.InfoFormat("Connecting to {0}", url.Url.Split('?')[0]);
             object data = GetConnectionInfo(AgentConfig.ApplicationName);
 
@@ -629,6 +633,16 @@ namespace WelreRel.DotNetAgent.Communication
                             AgentLogger.Instance.Log.ErrorFormat("Response is null. {0}", ex.Message);
                         }
                         errHashtable.Add("no-connection", ResponseCodeType.NoConnection);
+                    }
+                    // The response of a failed request, or of an error status, holds a pooled
+                    // connection until it is closed.
+                    if (wr != null)
+                    {
+                        wr.Close();
+                    }
+                    if (ex is WebException && (ex as WebException).Response != null)
+                    {
+                        (ex as WebException).Response.Close();
                     }
                     response = errHashtable;
                 }

@@ -46,7 +46,12 @@ namespace WelreRel.DotNetAgent.Communication
             try
             {
                 // A failed channel creation yields null rather than an exception, so the else
-                // branch logs it and the method still reports success.
+                // branch logs it and the method still reports success. An earlier channel is
+                // aborted first, so a reconnect does not leave it open.
+                if (proxyService != null)
+                {
+                    ((ICommunicationObject)proxyService).Abort();
+                }
                 proxyService = CreateService();
 
                 if (proxyService != null)
@@ -303,6 +308,8 @@ namespace WelreRel.DotNetAgent.Communication
                                                 ce.InnerException == null ? "null" : ce.InnerException.InnerException == null ? ce.InnerException.Message : ce.InnerException.InnerException.Message,
                                                 ce.GetType().ToString());
                 AgentLogger.Instance.Log.ErrorFormat("StackTrace: {0}", ce.StackTrace.ToString());
+                // Kept for the next send, which reconnects first because this list is not empty.
+                backupExceptionAgentIds.Add(agentIdentifier);
             }
             catch (Exception e)
             {
@@ -360,6 +367,7 @@ namespace WelreRel.DotNetAgent.Communication
                 {
                     var agentObj = param as BasicTypes.IAgent;
                     proxyService.StopAgentService(agentObj.AgentUniqueId, agentObj.Name);
+                    ((ICommunicationObject)proxyService).Close();
                 }
 
                 AgentLogger.Instance.Log.Debug("Stopping IPC protocol");

@@ -1,11 +1,12 @@
+using System.Threading;
 using WelreRel.DotNetAgent.BasicTypes.Metrics;
 using WelreRel.DotNetAgent.Metrics.MetricData;
 
 namespace WelreRel.DotNetAgent.Metrics
 {
     /// <summary>
-    /// Lazily built process-wide metrics in the namespace I_METRIC_NAMESPACE. Creation is not
-    /// locked, so racing threads may build separate instances.
+    /// Lazily built process-wide metrics in the namespace I_METRIC_NAMESPACE. Racing threads may
+    /// each build one, but only the first stored is kept and returned to all of them.
     /// </summary>
     public class GlobalMetrics
     {
@@ -23,7 +24,7 @@ namespace WelreRel.DotNetAgent.Metrics
             {
                 if (globalMetric == null)
                 {
-                    globalMetric = new GlobalMetrics();
+                    Interlocked.CompareExchange(ref globalMetric, new GlobalMetrics(), null);
                 }
                 return globalMetric;
             }
@@ -37,7 +38,7 @@ namespace WelreRel.DotNetAgent.Metrics
                 {
                     // The object is created directly, not through the factory, so DisplayName
                     // stays unset.
-                    i_apdexMetric = new Metric(new MetricNameHolder(MetricConstants.I_METRIC_NAMESPACE, MetricConstants.APDEX), new ApdexMetricData());
+                    Interlocked.CompareExchange(ref i_apdexMetric, new Metric(new MetricNameHolder(MetricConstants.I_METRIC_NAMESPACE, MetricConstants.APDEX), new ApdexMetricData()), null);
                 }
                 return i_apdexMetric;
             }
@@ -50,7 +51,7 @@ namespace WelreRel.DotNetAgent.Metrics
             {
                 if (i_response_time == null)
                 {
-                    i_response_time = new Metric(new MetricNameHolder(MetricConstants.I_METRIC_NAMESPACE,MetricConstants.TIME),new ResponseTimeMetricData());
+                    Interlocked.CompareExchange(ref i_response_time, new Metric(new MetricNameHolder(MetricConstants.I_METRIC_NAMESPACE,MetricConstants.TIME),new ResponseTimeMetricData()), null);
                 }
                 return i_response_time;
             }

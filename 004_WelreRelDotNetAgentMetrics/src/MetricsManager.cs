@@ -15,14 +15,15 @@ namespace WelreRel.DotNetAgent.Metrics
 {
 	/// <summary>
 	/// Holds two stores: apdex metrics keyed by namespace, and all others keyed by
-	/// "Name,NameSpace". The maps are not locked, so concurrent callers share unguarded
-	/// dictionaries.
+	/// "Name,NameSpace". Both maps are read and changed under one lock, since request threads
+	/// may still add to a store that the sender is enumerating.
 	/// </summary>
 	public class MetricsManager : IMetricManager, IAgentCommunicator
 	{
 		private volatile bool isMetricStoreLimitReached;
 		private volatile Dictionary <string, IMetric> metricDictionary = new Dictionary<string, IMetric> (100);
 		private volatile Dictionary <string, IMetric> metricDictionaryForApdex = new Dictionary<string, IMetric> (100);
+		private readonly object storeLock = new object ();
 
 		public MetricsManager ()
 		{
@@ -34,13 +35,17 @@ namespace WelreRel.DotNetAgent.Metrics
 		/// </summary>
 		public IList<IMetric> Metrics {
 			get {
-				return new List<IMetric> (metricDictionary.Values);
+				lock (storeLock) {
+					return new List<IMetric> (metricDictionary.Values);
+				}
 			}
 		}
 
 		public IList<IMetric> MetricsForApdex {
 			get {
-				return new List<IMetric> (metricDictionaryForApdex.Values);
+				lock (storeLock) {
+					return new List<IMetric> (metricDictionaryForApdex.Values);
+				}
 			}
 		}
 
@@ -82,15 +87,17 @@ namespace WelreRel.DotNetAgent.Metrics
 			// logged.
 			IMetric metric = null;
 			try {
-				if (metricName.Name == MetricConstants.APDEX) {
-					metricDictionaryForApdex.TryGetValue (metricName.NameSpace, out metric);
-					if (metric == null) {
-						metric = CreateApdexMetric (metricName, metricData);
-					}
-				} else {
-					metricDictionary.TryGetValue (metricName.ToString(), out metric);
-					if (metric == null) {
-						metric = CreateMetric (metricName, metricData, false, config);
+				lock (storeLock) {
+					if (metricName.Name == MetricConstants.APDEX) {
+						metricDictionaryForApdex.TryGetValue (metricName.NameSpace, out metric);
+						if (metric == null) {
+							metric = CreateApdexMetric (metricName, metricData);
+						}
+					} else {
+						metricDictionary.TryGetValue (metricName.ToString(), out metric);
+						if (metric == null) {
+							metric = CreateMetric (metricName, metricData, false, config);
+						}
 					}
 				}
 			} catch (Exception e) {
@@ -113,22 +120,24 @@ namespace WelreRel.DotNetAgent.Metrics
 		{
 			IMetric metric = null;
 			try {
-				// Apdex metrics bypass the size cap entirely.
-				if (metricName.Name == MetricConstants.APDEX) {
-					metricDictionaryForApdex.TryGetValue (metricName.NameSpace, out metric);
-					if (metric == null) {
-						metric = CreateApdexMetric (metricName, metricData);
+				lock (storeLock) {
+					// Apdex metrics bypass the size cap entirely.
+					if (metricName.Name == MetricConstants.APDEX) {
+						metricDictionaryForApdex.TryGetValue (metricName.NameSpace, out metric);
+						if (metric == null) {
+							metric = CreateApdexMetric (metricName, metricData);
+						} else {
+							((IApdexMetricData)metric.MetricData).UpdateMetricData ((IApdexMetricData)metricData);
+						}
 					} else {
-						((IApdexMetricData)metric.MetricData).UpdateMetricData ((IApdexMetricData)metricData);
-					}
-				} else {
-					metricDictionary.TryGetValue (metricName.ToString (), out metric);
-					if (metric == null) {
-						// With update true the full check never fires, but the Count > size check
-						// below still caps growth.
-						metric = CreateMetric (metricName, metricData, true, config);
-					} else {
-						((IResponseTimeMetricData)metric.MetricData).UpdateMetricData ((IResponseTimeMetricData)metricData);
+						metricDictionary.TryGetValue (metricName.ToString (), out metric);
+						if (metric == null) {
+							// With update true the full check never fires, but the Count > size check
+							// below still caps growth.
+							metric = CreateMetric (metricName, metricData, true, config);
+						} else {
+							((IResponseTimeMetricData)metric.MetricData).UpdateMetricData ((IResponseTimeMetricData)metricData);
+						}
 					}
 				}
 			} catch (Exception e) {
@@ -189,16 +198,18 @@ namespace WelreRel.DotNetAgent.Metrics
 		public List<IProtocolWriter> GetMetricsToSend ()
 		{
 			// Apdex entries come first in the output.
-			List<IProtocolWriter> retArray = new List<IProtocolWriter> (metricDictionary.Count + metricDictionaryForApdex.Count);
-            foreach (KeyValuePair<string, IMetric> entry in metricDictionaryForApdex)
-            {
-                retArray.Add(entry.Value);
-            }
-            foreach (KeyValuePair<string, IMetric> entry in metricDictionary)
-            {
-                retArray.Add(entry.Value);
-            }
-            return retArray;
+			lock (storeLock) {
+				List<IProtocolWriter> retArray = new List<IProtocolWriter> (metricDictionary.Count + metricDictionaryForApdex.Count);
+                foreach (KeyValuePair<string, IMetric> entry in metricDictionaryForApdex)
+                {
+                    retArray.Add(entry.Value);
+                }
+                foreach (KeyValuePair<string, IMetric> entry in metricDictionary)
+                {
+                    retArray.Add(entry.Value);
+                }
+                return retArray;
+			}
 		}
 
 		public List<IProtocolWriter> Communicate ()
@@ -215,8 +226,10 @@ namespace WelreRel.DotNetAgent.Metrics
 				AgentLogger.Instance.Log.DebugFormat ("Clearing metrics. metric {0}, metricApdex {1}", metricDictionary.Count, metricDictionaryForApdex.Count);
 			}
 
-			metricDictionary.Clear ();
-			metricDictionaryForApdex.Clear ();
+			lock (storeLock) {
+				metricDictionary.Clear ();
+				metricDictionaryForApdex.Clear ();
+			}
 			isMetricStoreLimitReached = false;
 		}
 		#region IAgentCommunicator implementation

@@ -11,6 +11,7 @@ using WelreRel.DotNetAgent.BasicTypes;
 using WelreRel.DotNetAgent.BasicTypes.Communication;
 using WelreRel.DotNetAgent.BasicTypes.Protocol;
 using WelreRel.DotNetAgent.Communication;
+using WelreRel.DotNetAgent.Communication.Response;
 using WelreRel.DotNetAgent.JSONAdaptor;
 using WelreRel.DotNetAgent.Metrics;
 using WelreRel.DotNetAgent.Metrics.MetricData;
@@ -111,6 +112,12 @@ namespace WelreRel.DotNetAgent.Tests
                     service.SendAgentId(new AgentIdentifier { AgentUniqueId = agent, Operation = "data", Data = MetricPayload(protocol, "stock", 300) });
                     string trace = JSONFormatter.Instance.ToJSON(new object[] { 1, 2, new Dictionary<string, object> { { "trace-of", "stock" } } });
                     service.SendAgentId(new AgentIdentifier { AgentUniqueId = agent, Operation = "trace", Data = Zip.Compress(trace, null) });
+                    // Another agent that starts, stops and starts again leaves the queued data alone.
+                    Guid other = Guid.NewGuid();
+                    service.StartAgentService(other, "other");
+                    service.StopAgentService(other, "other");
+                    service.StartAgentService(other, "other");
+                    service.StopAgentService(other, "other");
 
                     string[] data = collector.WaitFor("/arh/data", r => r.Contains("db/select/stock/all"), 20);
                     Assert.Single(data);
@@ -146,7 +153,7 @@ namespace WelreRel.DotNetAgent.Tests
         }
 
         [Fact]
-        public void ConnectToAnUnreachableCollectorGivesNoConnection()
+        public void ConnectToAnUnreachableOrUnnamedCollectorGivesNoConnection()
         {
             int port;
             using (CollectorStandIn collector = new CollectorStandIn())
@@ -156,6 +163,16 @@ namespace WelreRel.DotNetAgent.Tests
             HttpCommunicationProtocol protocol = Protocol(new ConfigurationManager(Conf(port)));
 
             Assert.Equal(ResponseCodeType.NoConnection, protocol.Connect(null).Status.CodeType);
+            Assert.Equal(ResponseCodeType.NoConnection, Protocol(new ConfigurationManager(SupportTests.TempFile("apm.protocol.https=false"))).Connect(null).Status.CodeType);
+        }
+
+        [Fact]
+        public void ConnectReplyWithoutResultOrDataIsAFailure()
+        {
+            HttpResponseManager responses = new HttpResponseManager(Protocol(new ConfigurationManager(Conf(1))));
+
+            Assert.Equal(ResponseCodeType.Fail, responses.ConnectionResponse(new Hashtable { { "result", false } }).CodeType);
+            Assert.Equal(ResponseCodeType.Fail, responses.ConnectionResponse(new Hashtable { { "result", true } }).CodeType);
         }
 
         [Fact]

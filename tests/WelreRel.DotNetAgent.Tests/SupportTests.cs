@@ -64,16 +64,19 @@ namespace WelreRel.DotNetAgent.Tests
         }
 
         [Theory]
-        [InlineData("select * from orders where id=1", "select", "orders")]
-        [InlineData("INSERT INTO customers (name) VALUES ('x')", "INSERT", "customers")]
-        [InlineData("update stock set qty=1", "update", "stock")]
-        [InlineData("delete from carts where id=2", "delete", "carts")]
-        public void QueryInfoFindsOperationAndTable(string sql, string operation, string table)
+        [InlineData("select * from orders where id=1", "select", "orders", "select * from orders where id=? ")]
+        [InlineData("INSERT INTO customers (name) VALUES ('x')", "INSERT", "customers", "INSERT INTO customers (name) VALUES (?) ")]
+        [InlineData("update stock set qty=1", "update", "stock", "update stock set qty=? ")]
+        [InlineData("delete from carts where id=2", "delete", "carts", "delete from carts where id=? ")]
+        [InlineData("insert into archive select * from orders", "insert", "archive", "insert into archive select * from orders ")]
+        [InlineData("select * from orders where id in (select id from carts)", "select", "orders", "select * from orders where id in (select id from carts) ")]
+        public void QueryInfoFindsOperationAndTableAndMasksLiterals(string sql, string operation, string table, string masked)
         {
             QueryInfo info = QueryInfo.CreateQueryInfo(sql, CommandType.Text, false);
 
             Assert.Equal(operation, info.Operation);
             Assert.Equal(table, info.Table);
+            Assert.Equal(masked, info.Sql);
         }
 
         [Fact]

@@ -67,8 +67,8 @@ namespace WelreRel.DotNetAgent.Trackers.db
 		#region ITracker implementation
 		public override void Finish()
 		{
-			// Logged before base.Finish(), so QueryInfo must not be null here.
-			AgentLogger.Instance.Log.DebugFormat("Finish tracker for db {0}",QueryInfo.Sql);
+			// QueryInfo is null when the receiver was not a database command.
+			AgentLogger.Instance.Log.DebugFormat("Finish tracker for db {0}",QueryInfo != null ? QueryInfo.Sql : null);
 			base.Finish();
 			// Checked after base.Finish() because the threshold test reads the freshly computed
 			// Duration.

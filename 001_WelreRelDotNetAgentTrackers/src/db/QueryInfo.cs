@@ -54,7 +54,7 @@ namespace WelreRel.DotNetAgent.Trackers.db
                         case "delete":
                         case "select":
 
-                            Regex regex = new Regex("^(\\s|\\t|\\n)*(select|insert|update|delete).*\\s+(from|into)\\s+([^\\s,();]*).*",
+                            Regex regex = new Regex("^(\\s|\\t|\\n)*(select|insert|update|delete).*?\\s+(from|into)\\s+([^\\s,();]*).*",
                                           RegexOptions.IgnoreCase);
 
                             Match match = regex.Match(query);
@@ -192,9 +192,9 @@ namespace WelreRel.DotNetAgent.Trackers.db
                 if (info.Length >= 2)
                 {
                     string sql = info[0];
-                    // Masking happens only for parameterised commands. Other SQL keeps its
-                    // literals.
-                    if (parameterised)
+                    // A parameterised command carries no literals; other SQL has its literals
+                    // masked.
+                    if (!parameterised)
                     {
                         sql = GetMaskedSql(sql);
                     }

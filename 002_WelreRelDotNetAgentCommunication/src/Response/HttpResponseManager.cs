@@ -59,7 +59,7 @@ namespace WelreRel.DotNetAgent.Communication.Response
                         obj = dict["result"];
                     }
                     // When "result" is missing, obj stays null and unboxing it throws; the catch
-                    // leaves result false, which counts as an error response.
+                    // leaves result false, which counts as an error response and gives Fail.
                     result = (bool)obj;
                 }
                 catch (Exception e) 
@@ -94,11 +94,13 @@ namespace WelreRel.DotNetAgent.Communication.Response
                     {
 						AgentLogger.Instance.Log.ErrorFormat("Data dictionary from server not available");
                         result = false;
+                        resCode = GetResponseCode(ResponseCodeType.Fail);
 					}
 				}
 				else if(responseObj != null) 
                 {
 					AgentLogger.Instance.Log.ErrorFormat("Collector returned error response. {0}", responseObj.ToString());
+                    resCode = GetResponseCode(ResponseCodeType.Fail);
 				}
 			} 
             else 

@@ -99,9 +99,9 @@ namespace WelreRel.DotNetAgent.AgentService {
         #region IDotNetAgentService Members
 
         /// <summary>
-        /// Only the first start since the last stop initialises the queues and begins connecting.
-        /// Later calls answer "ALREADSTARTED". A start after StopAgentService recreates the queues
-        /// and drops anything still queued.
+        /// Only the first start since the last agent stopped initialises the queues and begins
+        /// connecting. Later calls answer "ALREADSTARTED". A start after the last agent's
+        /// StopAgentService recreates the queues and drops anything still queued.
         /// </summary>
         public string StartAgentService(Guid agentUniqueId, string name){
             AgentLogger.Instance.Log.InfoFormat("Starting agent agent Id: {0}, Name: {1}", agentUniqueId.ToString(), name);
@@ -137,12 +137,14 @@ namespace WelreRel.DotNetAgent.AgentService {
         }
 
         public void StopAgentService(Guid agentUniqueId, string name){
-            // This is cleared on any agent's stop, even when other agents are still registered, so
-            // the next start reinitialises the shared queues.
-            HasAgentStarted = false;
             if (agents.ContainsKey(agentUniqueId)) {
                 agents.Remove(agentUniqueId);
                 AgentLogger.Instance.Log.InfoFormat("Agent {0} has stopped", agentUniqueId);
+            }
+            // This is cleared only when the last registered agent stops, so the next start
+            // reinitialises the shared queues without dropping another agent's data.
+            if (agents.Count == 0) {
+                HasAgentStarted = false;
             }
         }
 
@@ -162,14 +164,20 @@ namespace WelreRel.DotNetAgent.AgentService {
                         // arrival order.
                         if (id.Operation == "data") {
                             try {
-                                metricContainer.Enqueue(id);
+                                lock (metricContainer) {
+                                    metricContainer.Enqueue(id);
+                                }
                             } catch(Exception e) {
                                 AgentLogger.Instance.Log.DebugFormat("Exception while adding agentId to metricContainer {0}. Taking backup", e.Message);
                                 AgentLogger.Instance.Log.DebugFormat("st: {0}", e.StackTrace.ToString());
-                                metricContainerBackup.Enqueue(id);
+                                lock (metricContainerBackup) {
+                                    metricContainerBackup.Enqueue(id);
+                                }
                             }
                         } else {
-                            traceContainer.Enqueue(id);
+                            lock (traceContainer) {
+                                traceContainer.Enqueue(id);
+                            }
                         }
                     } else if (commService.CommunicationStatus.Count > 0) {
                         AgentLogger.Instance.Log.WarnFormat("AGENT IS NOT ACTIVE. {0}", commService.CommunicationStatus[0].Status.Message);
@@ -219,7 +227,10 @@ namespace WelreRel.DotNetAgent.AgentService {
                         // The count is taken once at the start, so items enqueued during the loop
                         // wait for the next pass and the loop cannot chase a growing queue.
                         for(int i = metricContainer.Count; i > 0; i--) {
-                            AgentIdentifier id = metricContainer.Dequeue();
+                            AgentIdentifier id;
+                            lock (metricContainer) {
+                                id = metricContainer.Dequeue();
+                            }
                             if (id != null) {
                                 converter.ConvertToMetric(Zip.Decompress(id.Data, null), 
                                     configManager.CurrentConfig);
@@ -229,7 +240,10 @@ namespace WelreRel.DotNetAgent.AgentService {
                         if (metricContainerBackup.Count > 0) {
                             AgentLogger.Instance.Log.InfoFormat("Metric container backup available. Count: {0}", metricContainerBackup.Count.ToString());
                             for(int i = metricContainerBackup.Count; i > 0; i--) {
-                                AgentIdentifier id = metricContainerBackup.Dequeue();
+                                AgentIdentifier id;
+                                lock (metricContainerBackup) {
+                                    id = metricContainerBackup.Dequeue();
+                                }
                                 if (id != null) {
                                     converter.ConvertToMetric(Zip.Decompress(id.Data, null),
                                         configManager.CurrentConfig);
@@ -271,11 +285,17 @@ namespace WelreRel.DotNetAgent.AgentService {
                     }
                 }
                 bool stopCommunication = false;
+                // The traces queued so far are sent and dropped; ones that arrive meanwhile wait
+                // for the next pass.
+                AgentIdentifier[] traces;
+                lock (traceContainer) {
+                    traces = traceContainer.ToArray();
+                }
                 List<object> finalData = FillMetircsFromStore();
                 if(finalData == null) {
                     AgentLogger.Instance.Log.CriticalError("Metriclist is null.");
                     return;
-                } else if (finalData.Count == 0 && traceContainer.Count == 0) {
+                } else if (finalData.Count == 0 && traces.Length == 0) {
                     finalData.Add(new AgentIdentifier{
                         Data = Zip.Compress(JSONFormatter.Instance.ToJSON(new List<object>()), null),
                         Operation = "data"
@@ -305,7 +325,7 @@ namespace WelreRel.DotNetAgent.AgentService {
                 #region Iterating Trace Container Data
 
                 foreach (var protocol in commService.CommProtocols) {
-                    foreach (var agentIdentifier in traceContainer) {
+                    foreach (var agentIdentifier in traces) {
                         if (agentIdentifier != null) {
                             var commStatus = protocol.Send(agentIdentifier.Operation, agentIdentifier.Data, enableService);
                             if (commStatus == null) {
@@ -330,10 +350,14 @@ namespace WelreRel.DotNetAgent.AgentService {
                 
                 #endregion
                 
-                // The queue is kept, and resent on the next pass, only when the last reply was
-                // null. The trace queue is never dequeued; it is emptied only here.
+                // The traces are kept, and resent on the next pass, only when the last reply was
+                // null. The trace queue is emptied only here.
                 if (stopCommunication) {
-                    traceContainer.Clear();
+                    lock (traceContainer) {
+                        for (int i = 0; i < traces.Length; i++) {
+                            traceContainer.Dequeue();
+                        }
+                    }
                     AgentLogger.Instance.Log.Debug("Clearing agent data");
                 }
             } catch(Exception e) {
