@@ -50,12 +50,13 @@ namespace WelreRel.DotNetAgent.BasicTypes
         }
 
         /// <summary>
-        /// The format is ProcessId:ThreadId:Data, joined with colons in that order.
+        /// The format is ProcessId:ThreadId:Data, joined with colons in that order, with Data in
+        /// base 64.
         /// </summary>
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(ProcessId.ToString()).Append(":").Append(ThreadId.ToString()).Append(":").Append(Data);
+            sb.Append(ProcessId.ToString()).Append(":").Append(ThreadId.ToString()).Append(":").Append(Data != null ? Convert.ToBase64String(Data) : null);
             return sb.ToString();
         }
      }

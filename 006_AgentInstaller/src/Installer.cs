@@ -222,6 +222,13 @@ namespace AgentInstaller
         {
             try
             {
+                // The variables go first, so a file that can't be deleted leaves no profiler set.
+                Environment.SetEnvironmentVariable("COR_PROFILER", null, EnvironmentVariableTarget.Machine);
+                Environment.SetEnvironmentVariable("COR_ENABLE_PROFILING", null, EnvironmentVariableTarget.Machine);
+
+                string envvar = (IntPtr.Size == 8) ? "APM_INSIGHT_NET_INS_PATHx64" : "APM_INSIGHT_NET_INS_PATHx86";
+                Environment.SetEnvironmentVariable(envvar, null, EnvironmentVariableTarget.Machine);
+
                 // service.conf is removed separately because it lives in the config folder, which
                 // may lie outside the app folder deleted next.
                 if (File.Exists(AgentUtility.GetConfigDirPath() + Path.DirectorySeparatorChar + "service.conf"))
@@ -233,15 +240,10 @@ namespace AgentInstaller
                 {
                     Directory.Delete(AgentUtility.GetAppPath(), true);
                 }
-
-                Environment.SetEnvironmentVariable("COR_PROFILER", null, EnvironmentVariableTarget.Machine);
-                Environment.SetEnvironmentVariable("COR_ENABLE_PROFILING", null, EnvironmentVariableTarget.Machine);
-
-                string envvar = (IntPtr.Size == 8) ? "APM_INSIGHT_NET_INS_PATHx64" : "APM_INSIGHT_NET_INS_PATHx86";
-                Environment.SetEnvironmentVariable(envvar, null, EnvironmentVariableTarget.Machine);
             }
-            catch (Exception)
-            { 
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error in uninstall: " + ex.Message);
             }
 
             base.Uninstall(savedState);

@@ -120,8 +120,9 @@ namespace WelreRel.DotNetAgent
 
         public override string ToString()
         {
-            // Throws if the target has already been collected, because ThisObject is then null.
-            StringBuilder stringBuilder = new StringBuilder(ThisObject.ToString());
+            // A static call, or a target already collected, has no ThisObject and gives an empty
+            // prefix.
+            StringBuilder stringBuilder = new StringBuilder(Convert.ToString(ThisObject));
             stringBuilder.Append('.').Append('(').Append(MethodName).Append(')');
             return stringBuilder.ToString();
         }

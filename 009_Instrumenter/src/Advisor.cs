@@ -352,9 +352,16 @@ namespace Instrumenter
         public static void CreateModule(Object thisObj, Object methodName)
         {
             // Uses the same { instance, method name } layout as the two-parameter BeginJoinPoint.
-            // Unlike every other hook here, exceptions are not caught and reach the caller.
-            object[] joinPoint = new object[] { thisObj, methodName };
-            DotNetAgent.DotNetAgent.Instance.CreateModule(joinPoint);
+            try
+            {
+                object[] joinPoint = new object[] { thisObj, methodName };
+                DotNetAgent.DotNetAgent.Instance.CreateModule(joinPoint);
+            }
+            catch (Exception ex)
+            {
+                AgentLogger.Instance.Log.CriticalErrorFormat("Exception in CreateModule(): {0}", ex.Message);
+                AgentLogger.Instance.Log.CriticalErrorFormat("St : {0}", ex.StackTrace.ToString());
+            }
         }
 
 

@@ -69,7 +69,10 @@ namespace Instrumenter
             Log(this, arg1, arg2, "test");
             object[] source = new object[1];
             source[0] = arg1;
-            WriteToFile(source, null);
+            using (StreamWriter sw = File.AppendText("c:\\windows\\temp\\inj.txt"))
+            {
+                WriteToFile(source, sw);
+            }
             finishLog();
         }
 

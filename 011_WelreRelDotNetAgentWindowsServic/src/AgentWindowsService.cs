@@ -107,9 +107,12 @@ namespace WelreRel.DotNetAgent.WindowsService
             }
             catch (Exception ex)
             {
-                // Every start failure is only logged here, so the service still reports running.
-                // Profiler variables set above stay set.
+                // A start failure is logged and passed on, so the service does not report running,
+                // and the profiler variables set above are removed again.
                 EventLog.WriteEntry("Exception while starting service: Message: " + ex.Message + "st: " + ex.StackTrace, EventLogEntryType.Error);
+                Environment.SetEnvironmentVariable("COR_PROFILER", null, EnvironmentVariableTarget.Machine);
+                Environment.SetEnvironmentVariable("COR_ENABLE_PROFILING", null, EnvironmentVariableTarget.Machine);
+                throw;
             }
         }
 

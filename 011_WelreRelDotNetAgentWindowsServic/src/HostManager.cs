@@ -127,10 +127,11 @@ namespace WelreRel.DotNetAgent.WindowsService
             }
             catch (Exception ex)
             {
-                // Every failure is logged and swallowed, so the caller is never told. If any step
-                // throws, HasHostStarted stays false and HostStarted is not raised.
+                // The failure is logged and passed on, so the service does not run without a host.
+                // HasHostStarted stays false and HostStarted is not raised.
                 Logging.AgentLogger.Instance.Log.CriticalErrorFormat("Host has thrown an exception when starting the agent {0}. Inner exception {1}", ex.Message, ex.InnerException != null ? ex.InnerException.Message : "null");
                 Logging.AgentLogger.Instance.Log.CriticalErrorFormat("st: {0}", ex.StackTrace.ToString());
+                throw;
             }
         }
 
@@ -215,6 +216,7 @@ namespace WelreRel.DotNetAgent.WindowsService
                 Process forIIsStop = Process.Start(new ProcessStartInfo("iisreset", "-stop"));
 
                 forIIsStop.WaitForExit();
+                forIIsStop.Dispose();
 
                 DateTime afterStopIIS = DateTime.Now;
 
@@ -225,6 +227,7 @@ namespace WelreRel.DotNetAgent.WindowsService
                 Process forIISReset = Process.Start(new ProcessStartInfo("iisreset", "-start"));
 
                 forIISReset.WaitForExit();
+                forIISReset.Dispose();
 
                 DateTime afterStartIIS = DateTime.Now;
 
@@ -275,6 +278,7 @@ namespace WelreRel.DotNetAgent.WindowsService
                 do
                 {
                 } while (!regsvr.HasExited);
+                regsvr.Dispose();
                    
                 if (host != null)
                 {
@@ -333,6 +337,7 @@ namespace WelreRel.DotNetAgent.WindowsService
                 do
                 {
                 } while (!regsvr.HasExited);
+                regsvr.Dispose();
             }
             catch (Exception ex)
             {
@@ -354,6 +359,7 @@ namespace WelreRel.DotNetAgent.WindowsService
 
                 // This blocks the caller until the settings editor is closed.
                 editor.WaitForExit();
+                editor.Dispose();
             }
         }
         #endregion

@@ -1,5 +1,5 @@
 // Stand-in for Wintellect's PowerCollections Set<T>, which no registry here serves: only the
-// members the agent calls (AddMany, Contains, a readable ToString), over a HashSet.
+// members the agent calls (AddMany, Clear, Contains, a readable ToString), over a HashSet.
 using System.Collections.Generic;
 
 namespace Wintellect.PowerCollections
@@ -11,6 +11,11 @@ namespace Wintellect.PowerCollections
         public void AddMany(IEnumerable<T> collection)
         {
             items.UnionWith(collection);
+        }
+
+        public void Clear()
+        {
+            items.Clear();
         }
 
         public bool Contains(T item)

@@ -2,13 +2,18 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using Instrumenter;
 using WelreRel.DotNetAgent.BasicTypes.Metrics;
 using WelreRel.DotNetAgent.Metrics;
+using WelreRel.DotNetAgent.Sequences;
+using WelreRel.DotNetAgent.Trackers;
+using WelreRel.DotNetAgent.Trackers.db;
 using WelreRel.DotNetAgent.Util;
+using WelreRel.DotNetAgent.Util.Config;
 using Xunit;
 
 namespace WelreRel.DotNetAgent.Tests
@@ -89,6 +94,29 @@ namespace WelreRel.DotNetAgent.Tests
             }
             Assert.NotNull(traces.GetSequenceTrack("transaction/http/shop/slow.aspx"));
             Assert.Null(traces.GetSequenceTrack("transaction/http/shop/fast.aspx"));
+
+            StringWriter written = new StringWriter();
+            ((SequenceTrack)traces.GetSequenceTrack("transaction/http/shop/slow.aspx")).Write(written);
+            Assert.Single(Regex.Matches(written.ToString(), Regex.Escape("ExecuteReader()")));
+        }
+
+        [Fact]
+        public void AStaticCallGetsNoTrackerAndADbTrackerOfANonCommandStillFinishes()
+        {
+            Assert.Null(new TrackerFactory().CreateTracker(new ModuleSequence(), new JointPointSignature(new object[] { null, "Shop.Report.Run" }), new DotNetAgentConfig()));
+
+            DbCommandTracker tracker = new DbCommandTracker(new ModuleSequence(), new JointPointSignature(new object[] { new object(), "Shop.Cart.Save" }), null, 0, false);
+            tracker.Finish();
+            Assert.NotEqual(default(DateTime), tracker.EndTime);
+        }
+
+        [Fact]
+        public void AFinishedSequenceInTheRequestIsReplaced()
+        {
+            HttpContext context = new HttpContext(new HttpRequest("", "http://localhost/shop", ""), new HttpResponse(new StringWriter()));
+            ((ModuleSequence)ModuleSequence.GetCurSequence(true, context)).ClearSequence();
+
+            Assert.False(ModuleSequence.GetCurSequence(true, context).Finished);
         }
 
         [Fact]

@@ -52,6 +52,8 @@ namespace WelreRel.DotNetAgent.Tests
 
             Find<TextBox>(form, "textBoxAppName").Text = "Shop Back";
             Find<TextBox>(form, "textBoxApmPort").Text = "ninety";
+            Find<CheckBox>(form, "enableLogsCheckBox").Checked = false;
+            Find<TextBox>(form, "textBox_LogDir").Text = "/tmp/shop-logs";
             Save(form);
 
             string[] lines = File.ReadAllLines(ConfFile);
@@ -61,7 +63,14 @@ namespace WelreRel.DotNetAgent.Tests
             Assert.Contains("apminsight.log.level=DEBUG", lines);
             Assert.Contains("# settings", lines);
             Assert.Contains("my.own.key=kept", lines);
+            Assert.Contains("enable.logs=False", lines);
+            Assert.Contains("apminsight.log.dir=/tmp/shop-logs", lines);
             Assert.Equal(lines, File.ReadAllLines(AgentUtility.GetConfigPath()));
+
+            DotnetAgentConfigForm reopened = Open();
+            Assert.False(Find<CheckBox>(reopened, "enableLogsCheckBox").Checked);
+            Assert.Equal("/tmp/shop-logs", Find<TextBox>(reopened, "textBox_LogDir").Text);
+            reopened.Close();
         }
 
         [Fact]

@@ -85,7 +85,8 @@ namespace WelreRel.DotNetAgent.Sequences
             if (httpContext != null)
             {
                 sequence = httpContext.Items["apminsight.sequence"] as ISequence;
-                if (sequence == null)
+                // A finished sequence left in the context has no call stack, so it is replaced.
+                if (sequence == null || sequence.Finished)
                 {
                     if (create)
                     {

@@ -19,7 +19,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 		[ThreadStatic]
 		private static Sequence currentSequence;
 		/// <summary>
-		/// Counts live sequences across all threads; incremented and decremented without locking.
+		/// Counts live sequences across all threads; incremented and decremented atomically.
 		/// </summary>
 		public static int SequenceCounter;
 
@@ -27,7 +27,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 		{
 			CallStack = new Stack<ITracker>(200);
 			AgentLogger.Instance.Log.Debug("SEQUENCE STARTED.");
-			SequenceCounter++;
+			System.Threading.Interlocked.Increment(ref SequenceCounter);
 		}
 		
 		public Stack<ITracker> CallStack {
@@ -245,7 +245,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 				AgentLogger.Instance.Log.Debug("Releasing sequence..");
 				AgentLogger.Instance.Log.DebugFormat("Sequence Cleared for {0}", RootTracker != null ? RootTracker.SequenceName : "RootTracker is null");
 				currentSequence = null;
-				SequenceCounter--;
+				System.Threading.Interlocked.Decrement(ref SequenceCounter);
 			} else {
 				AgentLogger.Instance.Log.DebugFormat ("Clear sequence called but current sequence and this are not the same. sT: {0}", new System.Diagnostics.StackTrace().ToString());
 			}

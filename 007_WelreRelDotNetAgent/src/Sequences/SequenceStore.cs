@@ -73,7 +73,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 			builder.Append (',').Append (this.duration);
 			builder.Append (',').Append (this.exclusive);
 			builder.Append (',').Append (this.details);
-			builder.Append (',').Append (this.children);
+			builder.Append (',').Append (string.Join (",", this.children));
 			builder.Append ("]");
 			return builder.ToString ();
 		}
@@ -207,12 +207,8 @@ namespace WelreRel.DotNetAgent.Sequences {
 			if (this.rootTraceItem == null) {
 				return;
 			}
+			// The root's Write emits its children too.
 			this.rootTraceItem.Write (writer);
-			// The root's Write already emits its children, so each child is written a second time
-			// here.
-			foreach (SequenceTrackItem child in this.rootTraceItem.Children) {
-				child.Write (writer);
-			}
 		}
 
 		public void AddJSONObject (IList<object> jsonList)
@@ -256,10 +252,14 @@ namespace WelreRel.DotNetAgent.Sequences {
 		}
 
 		/// <summary>
-		/// Storing under an existing name replaces the earlier trace.
+		/// Storing under an existing name replaces the earlier trace, even when the store is full.
 		/// </summary>
 		public void StoreSequenceTrack (string seqName, ISequenceTrack seqTrack, IAgentConfig config)
 		{
+			if (this.sequenceTracks.ContainsKey (seqName)) {
+				this.sequenceTracks [seqName] = seqTrack;
+				return;
+			}
 			if (IsSequenceStoreFull(config)) {
 				return;
 			}

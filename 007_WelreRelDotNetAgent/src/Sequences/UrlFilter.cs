@@ -11,7 +11,8 @@ namespace WelreRel.DotNetAgent.Sequences
 	public sealed class UrlFilter
 	{
 		/// <summary>
-		/// Filters.
+		/// Filters. Request threads read them while a configuration change replaces them, so every
+		/// access locks the set.
 		/// </summary>
 		private static readonly Set<string> extns = new Set<string> ();
 
@@ -30,16 +31,21 @@ namespace WelreRel.DotNetAgent.Sequences
 			// For example "*.JPG, css" becomes "jpg" and "css".
 			string[] extensions  = filters.Replace ("*.", "").Split (new char[] {',', ' '}, StringSplitOptions.RemoveEmptyEntries);
 			if (extensions.Length > 0) {
-				// Adds to the existing set and never removes, so ReInitialize only extends it.
-				extns.AddMany (extensions);
-				AgentLogger.Instance.Log.InfoFormat ("UrlFilter initilized with values: {0}", extns.ToString ());
+				// Adds to the existing set; ReInitialize empties it first.
+				lock (extns) {
+					extns.AddMany (extensions);
+					AgentLogger.Instance.Log.InfoFormat ("UrlFilter initilized with values: {0}", extns.ToString ());
+				}
 			}
 			return true;
 		}
 
 		public static bool ReInitialize (string filters)
 		{
-			return Initialize (filters);
+			lock (extns) {
+				extns.Clear ();
+				return Initialize (filters);
+			}
 		}
 
 		///<summary>
@@ -55,7 +61,9 @@ namespace WelreRel.DotNetAgent.Sequences
 				return false;
 			}
 			try {
-				return extns.Contains (url.Substring (index + 1));
+				lock (extns) {
+					return extns.Contains (url.Substring (index + 1));
+				}
 			} catch (Exception) {
 				return false;
 			}

@@ -84,6 +84,7 @@ namespace WelreRel.DotNetAgent.Services
         public void Stop(object param)
         {
             metricProcessorQueue.Stop();
+            metricProcessorQueue = null;
             AgentLogger.Instance.Log.DebugFormat("MetricDataService stopped");
         }
     }

@@ -53,14 +53,14 @@ namespace WelreRel.DotNetAgent.Services
             {
                 agent.AgentService.AddPrepareListener(this);
 
-                // The queue is created once, but the handlers are added on every Start, so
-                // repeated starts would run DoWork more than once per item.
+                // The queue and its handlers are set up once; Stop drops the queue, so a later
+                // Start makes a new one.
                 if (sequenceProcessorQueue == null)
                 {
                     sequenceProcessorQueue = new ProcessingQueue<IRootTracker>(AgentLogger.Instance.Log, "sequenceProcessThread");
+                    sequenceProcessorQueue.DoWork += sequenceProcessorQueue_DoWork;
+                    sequenceProcessorQueue.WorkException += sequenceProcessorQueue_WorkException;
                 }
-                sequenceProcessorQueue.DoWork += sequenceProcessorQueue_DoWork;
-                sequenceProcessorQueue.WorkException += sequenceProcessorQueue_WorkException;
             }
             AgentLogger.Instance.Log.DebugFormat("SequenceTrackService started");
         }
@@ -132,6 +132,7 @@ namespace WelreRel.DotNetAgent.Services
         public void Stop(object param)
         {
             sequenceProcessorQueue.Stop();
+            sequenceProcessorQueue = null;
             AgentLogger.Instance.Log.DebugFormat("SequenceTrackService sequences stopped");
         }
 

@@ -891,6 +891,8 @@ namespace AgentInstaller
                 // The match is by item text. It selects only when a localized log-level label
                 // equals the stored string, such as "INFO".
                 logs_comboBox.SelectedItem = strLogLevel;
+                enableLogsCheckBox.Checked = config.EnableLogs;
+                textBox_LogDir.Text = config.LogDir;
 
                 // 60000 ms is shown as "60".
                 trackMetricInervalText.Text = (config.TrackMetricInterval / 1000.0f).ToString();
@@ -959,6 +961,8 @@ namespace AgentInstaller
                 properties["transaction.trace.threshold"] = textBoxTransactionTraceThreshold.Text.ToString();
                 // This stores the displayed item text, so the saved level is the localized label.
                 properties["apminsight.log.level"] = logs_comboBox.SelectedItem.ToString();
+                properties["enable.logs"] = enableLogsCheckBox.Checked.ToString();
+                properties["apminsight.log.dir"] = textBox_LogDir.Text.ToString();
                 properties["transaction.trace.sql.stacktrace.threshold"] = textBoxSqlStThreshold.Text.ToString();
                 properties["sql.capture.enabled"] = checkBoxsqlSt.Checked.ToString();
                 properties["track.metric.interval"] = trackMetricInervalText.Text.ToString();
@@ -1055,14 +1059,15 @@ namespace AgentInstaller
                 // main conf path.
                 PropertyFileWriter propertyFileWriter = new PropertyFileWriter(properties, configInstallerFilePath);
                 
-                // Any failure here is ignored. The copy below still uses whatever apminsight.conf
-                // currently contains.
+                // A failure here is shown, and the old apminsight.conf is not copied to the agents.
                 try
                 {
                     propertyFileWriter.ReplaceProperties(configFilePath);
                 }
-                catch (Exception)
+                catch (Exception _e)
                 {
+                    MessageBox.Show("Settings not saved: " + _e.Message);
+                    return;
                 }
 
                 string agentConfURIPath = AgentUtility.GetConfigPath();
