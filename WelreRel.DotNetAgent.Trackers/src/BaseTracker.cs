@@ -26,7 +26,7 @@ namespace WelreRel.DotNetAgent.Trackers
 		/// Must run before this tracker becomes the sequence's current tracker, since the current
 		/// one is taken as the parent.
 		/// </summary>
-		public BaseTracker(ISequence sequence, IJointPointSignature signature,IMetricManager metricManger)
+		public BaseTracker(ISequence sequence, IJointPointSignature signature,IMetricManager metricManager)
 		{
 			this.ParentTracker = sequence.CurrentTracker;
 			// Root only when the sequence has neither a current tracker nor a root yet.
@@ -125,7 +125,7 @@ namespace WelreRel.DotNetAgent.Trackers
 		{
 		}
 		
-		#region Trakcer related
+		#region Tracker related
 		public virtual void TrackMetric(IRootTracker rootTracker, IAgentConfig config)
 		{
 		}

@@ -17,7 +17,7 @@ namespace WelreRel.DotNetAgent.Trackers
 		/// The base constructor runs first; for an adapter receiver it finds no IDbCommand and sets
 		/// nothing, so the query details are filled in here.
 		/// </summary>
-		public DataAdapterDbTracker(ISequence sequence, IJointPointSignature signature, IMetricManager metricManger, float sqlTraceT, bool canCaptureSql):base(sequence,signature,metricManger, sqlTraceT, canCaptureSql)
+		public DataAdapterDbTracker(ISequence sequence, IJointPointSignature signature, IMetricManager metricManager, float sqlTraceT, bool canCaptureSql):base(sequence,signature,metricManager, sqlTraceT, canCaptureSql)
 		{
 			IDbDataAdapter adapter = signature.ThisObject as IDbDataAdapter;
 			if (adapter != null) {
@@ -56,7 +56,7 @@ namespace WelreRel.DotNetAgent.Trackers
 				AgentLogger.Instance.Log.Error("DataAdapter is null. ThisObject may have been garbage collected.");
 		}
 		
-		#region IBdCommandTracker implementation
+		#region IDbCommandTracker implementation
 		/// <summary>
 		/// These overrides declare new auto-properties, so the base constructor's assignments go
 		/// into these same overridden members.
@@ -72,6 +72,6 @@ namespace WelreRel.DotNetAgent.Trackers
 		public override IQueryInfo QueryInfo { get; protected set; }
 
 		public override IConnectionInfo ConnectionInfo { get; protected set; }
-		#endregion IBdCommandTracker implementation
+		#endregion IDbCommandTracker implementation
 	}
 }

@@ -100,20 +100,18 @@ namespace WelreRel.DotNetAgent.Trackers
 			mdglobal.RecordData ((long)Duration.TotalMilliseconds);
 			AgentLogger.Instance.Log.DebugFormat("Global Data recorded... {0}",mdglobal.ToString());
 			
-			IMetric sequanceMetric;
+			IMetric sequenceMetric;
 			// Atomic metric tracking
 			IMetricData apdexMetricData = metricManager.MetricDataFactory.CreateApdexMetricData("apdex");
-			sequanceMetric =  metricManager.GetMetric(rootTracker.SequenceName,"apdex" ,apdexMetricData, config);
-			IMetricData mdata  = sequanceMetric.MetricData;
+			sequenceMetric =  metricManager.GetMetric(rootTracker.SequenceName,"apdex" ,apdexMetricData, config);
+			IMetricData mdata  = sequenceMetric.MetricData;
 			mdata.RecordData((long)Duration.TotalMilliseconds);
 			AgentLogger.Instance.Log.DebugFormat("MetricData recorded... {0}",mdata.ToString());
 			// Registers the updated data back under the metric's name.
-			metricManager.GetMetric(sequanceMetric.MetricName,sequanceMetric.MetricData,config);
+			metricManager.GetMetric(sequenceMetric.MetricName,sequenceMetric.MetricData,config);
 			AgentLogger.Instance.Log.Debug("CHECK END...");
 			AgentLogger.Instance.Log.Debug("----------Track metric for SEQUNCE metric END ----------");
 			AgentLogger.Instance.Log.DebugFormat("Track metric ended {0}",this.GetType());
-			return;
-			
 		}
 		
 		/// <summary>

@@ -51,7 +51,7 @@ namespace WelreRel.DotNetAgent.Trackers
                     return tracker;
                 }
                 //check if it is a web service tracker
-                if (CaneCreateWebServiceTracker(jointPointSignature))
+                if (CanCreateWebServiceTracker(jointPointSignature))
                 {
                     tracker = CreateWebServiceTracker(sequence, jointPointSignature, null);
                     return tracker;
@@ -139,7 +139,7 @@ namespace WelreRel.DotNetAgent.Trackers
                 }
                 else
                 {
-                    // This covers the other names accepted by CaneCreateWebServiceTracker, such as
+                    // This covers the other names accepted by CanCreateWebServiceTracker, such as
                     // "HttpGetImpl.Get" and "InvokeService".
                     webserviceTracker = new WebServiceTracker(sequence, jointPointSignature, metricManager);
                 }
@@ -169,7 +169,7 @@ namespace WelreRel.DotNetAgent.Trackers
         /// Matches by substring of the method name only, so any method whose name contains one of
         /// these fragments qualifies.
         /// </summary>
-        private static bool CaneCreateWebServiceTracker(IJointPointSignature jointPointSignature)
+        private static bool CanCreateWebServiceTracker(IJointPointSignature jointPointSignature)
         {
             bool canCreate = false;
 

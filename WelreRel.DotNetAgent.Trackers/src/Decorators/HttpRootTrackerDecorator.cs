@@ -77,8 +77,7 @@ namespace WelreRel.DotNetAgent.Trackers.Decorators
 
 		public override string GetFormattedMethodName()
 		{
-			string ret = base.GetFormattedMethodName();
-			return ret;
+			return base.GetFormattedMethodName();
 		}
 
 		~HttpRootTrackerDecorator()

@@ -30,7 +30,7 @@ namespace WelreRel.DotNetAgent.Trackers.db
 		/// The SQL details are set only when the receiver is an IDbCommand; otherwise they stay
 		/// null and TrackMetric records nothing.
 		/// </summary>
-		public DbCommandTracker(ISequence sequence, IJointPointSignature signature, IMetricManager metricManger, float sqlTraceT, bool canCaptureSql):base(sequence,signature, metricManger)
+		public DbCommandTracker(ISequence sequence, IJointPointSignature signature, IMetricManager metricManager, float sqlTraceT, bool canCaptureSql):base(sequence,signature, metricManager)
 		{
 			IDbCommand command = signature.ThisObject as IDbCommand;
 			if (command != null) {
@@ -50,7 +50,7 @@ namespace WelreRel.DotNetAgent.Trackers.db
 			}
 		}
 		
-		#region IBdCommandTracker implementation
+		#region IDbCommandTracker implementation
 		public  virtual string CommandText { get; protected set;}
 
 		public virtual string ConnectionString { get; protected set;}
@@ -145,8 +145,8 @@ namespace WelreRel.DotNetAgent.Trackers.db
 				return;
 			IMetricManager metricManager = MetricsController.ActiveMetricManager;
 			// Each command is also counted under one overall "db/all/all" metric.
-			string overalMetricUri = "db/all/all/"+dummyDB;
-			metricManager.GetMetric(string.Empty, overalMetricUri, GlobalMetrics.Instance.I_RESPONSE_TIME.MetricData, config).MetricData.RecordData((long)Duration.TotalMilliseconds);
+			string overallMetricUri = "db/all/all/"+dummyDB;
+			metricManager.GetMetric(string.Empty, overallMetricUri, GlobalMetrics.Instance.I_RESPONSE_TIME.MetricData, config).MetricData.RecordData((long)Duration.TotalMilliseconds);
 			TrackMetric(rootTracker, this.QueryInfo, this.ConnectionInfo, metricManager, config);
 		}
 		

@@ -27,13 +27,9 @@ namespace WelreRel.DotNetAgent.Trackers.db
             /// <returns></returns>
             public static string[] ParseQuery(String stringToMatch)
             {
-                string querySrtring = stringToMatch;
-                
-                string queryUpperCase = querySrtring;
-
                 // Collapsing all whitespace to single spaces lets the regexes run on one line. For
                 // example, "select *\r\nfrom T" becomes "select * from T " with a trailing space.
-                string[] querySplit = queryUpperCase.Split(new string[] { " ", "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] querySplit = stringToMatch.Split(new string[] { " ", "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
 
 
                 if (querySplit.Length > 0)

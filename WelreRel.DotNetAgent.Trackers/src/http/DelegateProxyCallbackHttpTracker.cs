@@ -16,9 +16,7 @@ namespace WelreRel.DotNetAgent.Trackers.http
 
         public override string GetFormattedMethodName()
         {
-            var sig = base.GetFormattedMethodName();
-            sig = "[Page_load] " + sig;
-            return sig;
+            return "[Page_load] " + base.GetFormattedMethodName();
         }
     }
 }

@@ -83,7 +83,7 @@ namespace WelreRel.DotNetAgent.Trackers.http
         /// </summary>
         public override string GetFormattedMethodName()
         {
-            string idetifier = string.Empty;
+            string identifier = string.Empty;
             try
             {
                 if (Signature != null)
@@ -98,7 +98,7 @@ namespace WelreRel.DotNetAgent.Trackers.http
                             var msg = arg.Target as IMethodCallMessage;
                             if (msg != null)
                             {
-                                idetifier = "[Service call] " + GetTypeName(msg.TypeName) + "." + msg.MethodName + "()";
+                                identifier = "[Service call] " + GetTypeName(msg.TypeName) + "." + msg.MethodName + "()";
                                 break;
                             }
                         }
@@ -113,16 +113,16 @@ namespace WelreRel.DotNetAgent.Trackers.http
                     AgentLogger.Instance.Log.Error("Signature is null.");
                 }
 
-                if (String.IsNullOrEmpty(idetifier))
+                if (String.IsNullOrEmpty(identifier))
                 {
-                    idetifier = "[Service call] " + base.GetFormattedMethodName();
+                    identifier = "[Service call] " + base.GetFormattedMethodName();
                 }
             }
             catch (Exception e)
             {
                 AgentLogger.Instance.Log.ErrorFormat("exception while creating webservice tracker. {0}", e.Message);
             }
-            return idetifier;
+            return identifier;
         }
 
         /// <summary>
@@ -131,20 +131,20 @@ namespace WelreRel.DotNetAgent.Trackers.http
         /// </summary>
         private String GetTypeName(string methodCallMsg)
         {
-            string idetifier = string.Empty;
+            string identifier = string.Empty;
             try
             {
                 string[] methods = methodCallMsg.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (methods != null && methods.Length > 0)
                 {
-                    idetifier = methods[0].Trim();
+                    identifier = methods[0].Trim();
                 }
             }
             catch (Exception e)
             {
                 AgentLogger.Instance.Log.ErrorFormat("exception in GetTypeName: {0}", e.Message);
             }
-            return idetifier;
+            return identifier;
         }
     }
 }

@@ -81,7 +81,7 @@ namespace WelreRel.DotNetAgent.Trackers.http.webservice
             string methodName = base.GetFormattedMethodName();
             if (this.HttpRequest != null)
             {
-                methodName = "[Service call] " + this.HttpRequest.RawUrl + "()"; ;
+                methodName = "[Service call] " + this.HttpRequest.RawUrl + "()";
             }
 
             return methodName;
