@@ -74,9 +74,8 @@ namespace WelreRel.DotNetAgent.Communication
             {
                 lastReportedTime = CurrMilliSeconds;
             }
-            string str = JSON.JSONFormatter.Instance.ToJSON(new List<object>() {
+            return JSON.JSONFormatter.Instance.ToJSON(new List<object>() {
                  lastReportedTime, CurrMilliSeconds, dataList });
-            return str;
         }
 
         public abstract object GetConnectionInfo(string applicationName);

@@ -180,9 +180,9 @@ namespace WelreRel.DotNetAgent.Communication
                     if (dict.Count > 0)
                     {
                         
-                        if (dict.ContainsKey("data"))
+                        if (dict.ContainsKey(HttpResponseConstants.Data))
                         {
-                            Hashtable temp = ResponseManager.UpdateConfiguration(JSON.JSONFormatter.Instance.ToJSON(dict["data"]));
+                            Hashtable temp = ResponseManager.UpdateConfiguration(JSON.JSONFormatter.Instance.ToJSON(dict[HttpResponseConstants.Data]));
                             if (temp != null)
                             {
                                 time = Convert.ToInt64(temp["last.modified.time"]);
@@ -596,7 +596,7 @@ namespace WelreRel.DotNetAgent.Communication
                                 ((wr as HttpWebResponse).StatusCode.ToString()));
                         }
                         Hashtable errHashtable = new Hashtable();
-                        errHashtable.Add("response-code", (wr as HttpWebResponse).StatusCode);
+                        errHashtable.Add(HttpResponseConstants.ResponseCode, (wr as HttpWebResponse).StatusCode);
                         AgentLogger.Instance.Log.CriticalErrorFormat("Http response status code. {0}", ((wr as HttpWebResponse).StatusCode.ToString()));
                         response = errHashtable;
                     }
@@ -614,12 +614,12 @@ namespace WelreRel.DotNetAgent.Communication
                         if (wr is HttpWebResponse)
                         {
                             AgentLogger.Instance.Log.ErrorFormat("Response is HttpWebResponse. {0}", ex.Message);
-                            errHashtable.Add("response-code", (wr as HttpWebResponse).StatusCode);
+                            errHashtable.Add(HttpResponseConstants.ResponseCode, (wr as HttpWebResponse).StatusCode);
                         }
                         else
                         {
                             AgentLogger.Instance.Log.ErrorFormat("response is not HttpWebResponse. {0}", ex.Message);
-                            errHashtable.Add("no-connection", ResponseCodeType.NoConnection);
+                            errHashtable.Add(HttpResponseConstants.NoConnection, ResponseCodeType.NoConnection);
                         }
                     }
                     else
@@ -632,7 +632,7 @@ namespace WelreRel.DotNetAgent.Communication
                         {
                             AgentLogger.Instance.Log.ErrorFormat("Response is null. {0}", ex.Message);
                         }
-                        errHashtable.Add("no-connection", ResponseCodeType.NoConnection);
+                        errHashtable.Add(HttpResponseConstants.NoConnection, ResponseCodeType.NoConnection);
                     }
                     // The response of a failed request, or of an error status, holds a pooled
                     // connection until it is closed.

@@ -87,8 +87,7 @@ namespace WelreRel.DotNetAgent.Communication
             DateTime endTime = DateTime.Now;
             if (success)
             {
-                BasicTypes.Logging.IAgentLogger log = AgentLogger.Instance.Log;
-                log.DebugFormat("Time taken to connect is {0}", (endTime - startTime).TotalMilliseconds);
+                AgentLogger.Instance.Log.DebugFormat("Time taken to connect is {0}", (endTime - startTime).TotalMilliseconds);
             }
             // On any failure the status carries a null response code, which is how callers can
             // tell the connect did not get a response.
@@ -146,8 +145,7 @@ namespace WelreRel.DotNetAgent.Communication
                         int prevLogLevel = AgentLogger.GetLogLevel(((BasicTypes.Config.IAgentLogConfig)agent.AgentConfig).LogLevel);
                         string prevFilters = agent.AgentConfig.TransactionSkipListening;
                         
-                        BasicTypes.Logging.IAgentLogger log = AgentLogger.Instance.Log;
-                        log.DebugFormat("HashTable: {0}", JSONAdaptor.JSONFormatter.Instance.ToJSON(dictionary));
+                        AgentLogger.Instance.Log.DebugFormat("HashTable: {0}", JSONAdaptor.JSONFormatter.Instance.ToJSON(dictionary));
                         agent.AgentConfig.UpdateConfiguration(dictionary);
                         
                         UpdateLogLevel(prevLogLevel, AgentLogger.GetLogLevel(((BasicTypes.Config.IAgentLogConfig)agent.AgentConfig).LogLevel));
@@ -176,14 +174,12 @@ namespace WelreRel.DotNetAgent.Communication
                 try
                 {
                     agentManager.ReInitializeFilters(currentFilters);
-                    BasicTypes.Logging.IAgentLogger log = AgentLogger.Instance.Log;
-                    log.DebugFormat("Filters modified. New filters: {0}", currentFilters);
+                    AgentLogger.Instance.Log.DebugFormat("Filters modified. New filters: {0}", currentFilters);
                 }
                 catch (Exception e)
                 {
-                    BasicTypes.Logging.IAgentLogger log = AgentLogger.Instance.Log;
-                    log.ErrorFormat("Exception while updateing filters. {0}", e.Message);
-                    log.ErrorFormat("st. {0}", e.StackTrace.ToString());
+                    AgentLogger.Instance.Log.ErrorFormat("Exception while updateing filters. {0}", e.Message);
+                    AgentLogger.Instance.Log.ErrorFormat("st. {0}", e.StackTrace.ToString());
                 }
             }
         }
@@ -202,9 +198,8 @@ namespace WelreRel.DotNetAgent.Communication
                     // On failure the previous level is restored so logging keeps its last working
                     // setting.
                     AgentLogger.Instance.UpdateLogLevel(prevLogLevel);
-                    BasicTypes.Logging.IAgentLogger log = AgentLogger.Instance.Log;
-                    log.ErrorFormat("Exception while updating log level.. Message: {0}", e.Message);
-                    log.ErrorFormat("st: {0}", e.StackTrace);
+                    AgentLogger.Instance.Log.ErrorFormat("Exception while updating log level.. Message: {0}", e.Message);
+                    AgentLogger.Instance.Log.ErrorFormat("st: {0}", e.StackTrace);
                 }
             }
         }

@@ -54,9 +54,9 @@ namespace WelreRel.DotNetAgent.Communication.Response
 				try
 				{
                     Object obj = null;
-                    if (dict.ContainsKey("result"))
+                    if (dict.ContainsKey(HttpResponseConstants.Result))
                     {
-                        obj = dict["result"];
+                        obj = dict[HttpResponseConstants.Result];
                     }
                     // When "result" is missing, obj stays null and unboxing it throws; the catch
                     // leaves result false, which counts as an error response and gives Fail.
@@ -71,9 +71,9 @@ namespace WelreRel.DotNetAgent.Communication.Response
 				if (result)
 				{
                     Object dataObject = null;
-                    if (dict.ContainsKey("data"))
+                    if (dict.ContainsKey(HttpResponseConstants.Data))
                     {
-                        dataObject = dict["data"];
+                        dataObject = dict[HttpResponseConstants.Data];
                     }
 					Hashtable dataDict = dataObject as Hashtable;
 					if (dataDict != null) 
@@ -120,11 +120,11 @@ namespace WelreRel.DotNetAgent.Communication.Response
             try
             {
                 Int32 responseCode;
-                if (dataDict.ContainsKey("response-code"))
+                if (dataDict.ContainsKey(HttpResponseConstants.ResponseCode))
                 {
                     // Convert.ToInt32 accepts the long or double a JSON parser may produce; a
                     // string that is not numeric throws and ends in null.
-                    responseCode = Convert.ToInt32(dataDict["response-code"]);
+                    responseCode = Convert.ToInt32(dataDict[HttpResponseConstants.ResponseCode]);
 				    respCode = GetResponseCode( responseCode );
 				    AgentLogger.Instance.Log.DebugFormat("Response code type {0}, Response code {1}, Response Message {2}" , respCode.CodeType, respCode.Code, respCode.Message );
                 }
@@ -146,16 +146,16 @@ namespace WelreRel.DotNetAgent.Communication.Response
             bool result = false;
             try 
             {
-                if (dataDict.ContainsKey("instance-info"))
+                if (dataDict.ContainsKey(HttpResponseConstants.InstanceInfo))
                 {
-                    Hashtable dict = dataDict["instance-info"] as Hashtable;
+                    Hashtable dict = dataDict[HttpResponseConstants.InstanceInfo] as Hashtable;
                     if (dict != null)
                     {
                         try
                         {
                             // The cast throws when "instanceid" is not a string, so nothing is
                             // saved; a missing key stores null and is still saved.
-                            httpProtocol.AgentInstanceInfo.InstanceId = (String)dict["instanceid"];
+                            httpProtocol.AgentInstanceInfo.InstanceId = (String)dict[HttpResponseConstants.InstanceId];
                             httpProtocol.AgentInstanceInfo.SaveAgentInfo();
                             result = true;
                             AgentLogger.Instance.Log.Info("Instance info successfully created.");
@@ -181,11 +181,11 @@ namespace WelreRel.DotNetAgent.Communication.Response
             bool result = false;
             try 
             {
-                if(dataDict.ContainsKey("collector-info"))
+                if(dataDict.ContainsKey(HttpResponseConstants.CollectorInfo))
                 {
                     AgentLogger.Instance.Log.Debug("Inside ProcessCollectorInfo collector info created.");
                     // Only the presence of this table matters; its entries are never read.
-                    Hashtable dict = dataDict["collector-info"] as Hashtable;
+                    Hashtable dict = dataDict[HttpResponseConstants.CollectorInfo] as Hashtable;
                     if (dict != null) 
                     {
                         try 
@@ -236,9 +236,9 @@ namespace WelreRel.DotNetAgent.Communication.Response
                     if (dict != null)
                     {
                         Object dataObject = null;
-                        if (dict.ContainsKey("data"))
+                        if (dict.ContainsKey(HttpResponseConstants.Data))
                         {
-                            dataObject = dict["data"];
+                            dataObject = dict[HttpResponseConstants.Data];
                         }
                         Hashtable dataDict = dataObject as Hashtable;
                         // A missing or non-table "data" passes null in, which makes
@@ -296,19 +296,19 @@ namespace WelreRel.DotNetAgent.Communication.Response
                 Hashtable rspDict = responseObj as Hashtable;
                 if (rspDict != null)
                 {
-                    if (rspDict.ContainsKey("no-connection"))
+                    if (rspDict.ContainsKey(HttpResponseConstants.NoConnection))
                     {
                         // The stored value must already be a boxed ResponseCodeType; a plain int
                         // or string throws an InvalidCastException here, which this method does
                         // not catch.
-                        return (ResponseCodeType)rspDict["no-connection"];
+                        return (ResponseCodeType)rspDict[HttpResponseConstants.NoConnection];
                     }
 
-                    if (rspDict.ContainsKey("response-code"))
+                    if (rspDict.ContainsKey(HttpResponseConstants.ResponseCode))
                     {
                         return ResponseCodeType.NullResponseObject;
                     }
-                    else if (rspDict.ContainsKey("data"))
+                    else if (rspDict.ContainsKey(HttpResponseConstants.Data))
                     {
                         return ResponseCodeType.LicenseTypeResponse;
                     }

@@ -48,22 +48,22 @@ namespace WelreRel.DotNetAgent.Communication.Response
 
             if (!responseCodes.ContainsKey(ResponseCodeType.DeleteAgent))
             {
-                responseCodes.Add(ResponseCodeType.DeleteAgent, new ResponseCode(900, "Delete the agent.", ResponseCodeType.DeleteAgent));
+                responseCodes.Add(ResponseCodeType.DeleteAgent, new ResponseCode(ResponseCodeConstants.DELETE_AGENT, "Delete the agent.", ResponseCodeType.DeleteAgent));
             }
 
 			if (!responseCodes.ContainsKey(ResponseCodeType.UnmanageAgent))
 			{
-				responseCodes.Add(ResponseCodeType.UnmanageAgent, new ResponseCode(910, "Unmanage the agent.", ResponseCodeType.UnmanageAgent));
+				responseCodes.Add(ResponseCodeType.UnmanageAgent, new ResponseCode(ResponseCodeConstants.UNMANAGE_AGENT, "Unmanage the agent.", ResponseCodeType.UnmanageAgent));
 			}
 
 			if (!responseCodes.ContainsKey(ResponseCodeType.ManageAgent))
 			{
-				responseCodes.Add(ResponseCodeType.ManageAgent, new ResponseCode(911, "Manage the agent.", ResponseCodeType.ManageAgent));
+				responseCodes.Add(ResponseCodeType.ManageAgent, new ResponseCode(ResponseCodeConstants.MANAGE_AGENT, "Manage the agent.", ResponseCodeType.ManageAgent));
 			}
 
             if (!responseCodes.ContainsKey(ResponseCodeType.UpdateConfiguration))
             {
-                responseCodes.Add(ResponseCodeType.UpdateConfiguration, new ResponseCode(920, "Agent configuration updated.", ResponseCodeType.UpdateConfiguration));
+                responseCodes.Add(ResponseCodeType.UpdateConfiguration, new ResponseCode(ResponseCodeConstants.AGENT_CONFIG_UPDATED, "Agent configuration updated.", ResponseCodeType.UpdateConfiguration));
             }
 
             if (!responseCodes.ContainsKey(ResponseCodeType.NoConnection))
