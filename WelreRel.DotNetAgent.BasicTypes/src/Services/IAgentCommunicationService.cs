@@ -11,7 +11,7 @@ namespace WelreRel.DotNetAgent.BasicTypes.Services
     /// </summary>
     public interface IAgentCommunicationService : IService
     {
-        Boolean IsConnectionSucessful { get; }
+        Boolean IsConnectionSuccessful { get; }
 
         /// <summary>
         /// Collection of protocols supported, generally there can one or
@@ -28,7 +28,7 @@ namespace WelreRel.DotNetAgent.BasicTypes.Services
         IList<ICommunicationStatus> CommunicationStatus { get; }
 
         /// <summary>
-        /// Add the protocols before calling Connect. IsConnectionSucessful reports the result of
+        /// Add the protocols before calling Connect. IsConnectionSuccessful reports the result of
         /// the connection.
         /// </summary>
         void AddCommunicationProtocol(ICommunicationProtocol protocol);

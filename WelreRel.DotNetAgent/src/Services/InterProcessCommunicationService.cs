@@ -23,7 +23,7 @@ namespace WelreRel.DotNetAgent.Services
             agent.AddService(this);
         }
 
-        public bool IsConnectionSucessful { get; private set; }
+        public bool IsConnectionSuccessful { get; private set; }
 
         public IList<ICommunicationProtocol> CommProtocols
         {
@@ -44,8 +44,8 @@ namespace WelreRel.DotNetAgent.Services
                 ICommunicationStatus status = protocol.Connect(param);
                 CommunicationStatus.Clear();
                 CommunicationStatus.Add(status);
-                IsConnectionSucessful = status.Status != null;
-                AgentLogger.Instance.Log.InfoFormat("Connected to the agent service: {0}", IsConnectionSucessful);
+                IsConnectionSuccessful = status.Status != null;
+                AgentLogger.Instance.Log.InfoFormat("Connected to the agent service: {0}", IsConnectionSuccessful);
             }
         }
 

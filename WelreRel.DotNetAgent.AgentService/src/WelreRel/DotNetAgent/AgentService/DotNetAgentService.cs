@@ -107,7 +107,7 @@ namespace WelreRel.DotNetAgent.AgentService {
             AgentLogger.Instance.Log.InfoFormat("Starting agent agent Id: {0}, Name: {1}", agentUniqueId.ToString(), name);
 
             var dict = new Dictionary<string, object> {
-                {"connection-response", "OK"}
+                {HttpResponseConstants.ConnectionResponse, "OK"}
             };
 
             try {
@@ -124,13 +124,13 @@ namespace WelreRel.DotNetAgent.AgentService {
 
                     HasAgentStarted = true;
                 } else {
-                    dict["connection-response"] = "ALREADSTARTED";
+                    dict[HttpResponseConstants.ConnectionResponse] = "ALREADSTARTED";
                 }
 
             } catch(Exception e) {
                 AgentLogger.Instance.Log.ErrorFormat("Error in starting agent from {0}, {1}", GetType().ToString(), e.Message);
                 AgentLogger.Instance.Log.ErrorFormat("st: {0}", e.StackTrace.ToString());
-                dict["connection-response"] = "ERROR";
+                dict[HttpResponseConstants.ConnectionResponse] = "ERROR";
             }
             
             return SendResponse(dict);
@@ -149,14 +149,14 @@ namespace WelreRel.DotNetAgent.AgentService {
         }
 
         /// <summary>
-        /// Data is dropped silently until Connect has finished and set IsConnectionSucessful. A
+        /// Data is dropped silently until Connect has finished and set IsConnectionSuccessful. A
         /// null commService throws instead, and that reaches the calling agent as a fault.
         /// </summary>
         public string SendAgentId(AgentIdentifier id) {
             if (commService != null) {
                 AgentLogger.Instance.Log.DebugFormat("Agent {0} has sent data. Name: {1}", id.AgentUniqueId.ToString(), id.Name);
 
-                if (commService.IsConnectionSucessful) {
+                if (commService.IsConnectionSuccessful) {
                     if (enableService) {
                         AgentLogger.Instance.Log.DebugFormat("Agent received data.. {0} - {1}", id.Operation, id.Data);
                         // Items with Operation "data" are metrics, which are merged before
@@ -266,7 +266,7 @@ namespace WelreRel.DotNetAgent.AgentService {
 
         #region ISender Members
 
-        public void Send(IAgentCommunicator agentCommnunicator, object addnInfo)
+        public void Send(IAgentCommunicator agentCommunicator, object addnInfo)
         {
             try {
                 // The reaction is based on the last stored server reply. XMLParseException causes
@@ -275,7 +275,7 @@ namespace WelreRel.DotNetAgent.AgentService {
                 if(commService.CommunicationStatus.Count > 0) {
                     if(commService.CommunicationStatus[0].Status.CodeType == ResponseCodeType.XMLParseException) {
                         commService.Connect(null);
-                        if (commService.IsConnectionSucessful)
+                        if (commService.IsConnectionSuccessful)
                             emptySendCount = 0;
                     } else if (commService.CommunicationStatus[0].Status.CodeType == ResponseCodeType.InvalidAgent) {
                         AgentLogger.Instance.Log.CriticalError("Agent has been deleted, no more communication will take place between service and server...!. In order to create a new instance restart service.");
@@ -291,7 +291,7 @@ namespace WelreRel.DotNetAgent.AgentService {
                 lock (traceContainer) {
                     traces = traceContainer.ToArray();
                 }
-                List<object> finalData = FillMetircsFromStore();
+                List<object> finalData = FillMetricsFromStore();
                 if(finalData == null) {
                     AgentLogger.Instance.Log.CriticalError("Metriclist is null.");
                     return;
@@ -366,7 +366,7 @@ namespace WelreRel.DotNetAgent.AgentService {
             }
         }
 
-        private List<object> FillMetircsFromStore() {
+        private List<object> FillMetricsFromStore() {
             List<object> finalData = new List<object>();
             if(enableService) {
                 // The metric manager is swapped for a new one so that merging can continue into a
@@ -437,7 +437,6 @@ namespace WelreRel.DotNetAgent.AgentService {
                     break;
                 case ResponseCodeType.EDGECROSSED:
                     stopCommunication = true;
-                    enableService = enableService ? true : false;
                     break;
             }
             // Config sending follows the enable flag that results from this reply.
@@ -456,7 +455,7 @@ namespace WelreRel.DotNetAgent.AgentService {
                     foreach (var commInfo in commService.CommunicationStatus) {
                         if (commInfo.Status.CodeType == ResponseCodeType.InvalidAgent) {
                             AgentLogger.Instance.Log.DebugFormat("Agent is deleted.. {0}", commInfo.Status.CodeType.ToString());
-                            dict.Add("response-code", commInfo.Status.Code);
+                            dict.Add(HttpResponseConstants.ResponseCode, commInfo.Status.Code);
                             break;
                         }
                         AgentLogger.Instance.Log.DebugFormat("Communication status is.. {0}", commInfo.Status.CodeType.ToString());

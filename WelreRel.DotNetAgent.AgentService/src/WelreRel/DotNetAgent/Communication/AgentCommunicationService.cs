@@ -22,7 +22,7 @@ namespace WelreRel.DotNetAgent.Communication {
         private Thread scheduler;
         private IConfigurationListener configurationListener;
         private IDotNetAgentService agentService;
-        private volatile bool isConnectionSucessful;
+        private volatile bool isConnectionSuccessful;
         public AgentCommunicationService(IDotNetAgentService agentService, IConfigurationHandler configurationListener) {
             agentConfig = new DotNetAgentConfig(configurationListener.ConfigurationFile);
             httpCommProtocol = new HttpCommunicationProtocol(this, agentConfig, configurationListener);
@@ -31,8 +31,8 @@ namespace WelreRel.DotNetAgent.Communication {
             this.configurationListener = configurationListener;
         }
 
-        public bool IsConnectionSucessful {
-            get { return isConnectionSucessful; }
+        public bool IsConnectionSuccessful {
+            get { return isConnectionSuccessful; }
         }
 
         public IList<ICommunicationProtocol> CommProtocols {
@@ -138,7 +138,7 @@ namespace WelreRel.DotNetAgent.Communication {
             // after scheduling.
             Thread.Sleep(15000);
             ScheduleCommunication(agentService as IJobExecuter);
-            isConnectionSucessful = true;
+            isConnectionSuccessful = true;
         }
 
         /// <summary>
