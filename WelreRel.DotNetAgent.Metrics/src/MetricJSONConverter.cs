@@ -23,16 +23,16 @@ namespace WelreRel.DotNetAgent.Metrics
 			AgentLogger.Instance.Log.DebugFormat ("json data to convert {0}", json);
 			// Expects a top-level array whose element at index 2 is the list of [name, values]
 			// pairs; any other shape throws.
-			var dict_Metric_data = JSONFormatter.Instance.ToObject (json) as ArrayList;
-			var metricDataWithType = dict_Metric_data [2] as ArrayList;
+			var payload = JSONFormatter.Instance.ToObject (json) as ArrayList;
+			var metricDataWithType = payload [2] as ArrayList;
 			var metricManager = MetricsController.ActiveMetricManager;
 			AgentLogger.Instance.Log.DebugFormat ("BEFORE update Metric count: {0}, metric for apdex count: {1}", metricManager.MetricsCount.ToString (), metricManager.MetricsForApdexCount.ToString ());
-			foreach (var name_value in metricDataWithType) {
-				var name_value_Array = name_value as ArrayList;
-				var name1_name = name_value_Array [0] as Hashtable;
-				var value_array = name_value_Array [1] as ArrayList;
+			foreach (var entry in metricDataWithType) {
+				var nameAndValues = entry as ArrayList;
+				var nameDict = nameAndValues [0] as Hashtable;
+				var values = nameAndValues [1] as ArrayList;
 
-				var metricName = new MetricNameHolder ((string)name1_name ["ns"], (string)name1_name ["name"]);
+				var metricName = new MetricNameHolder ((string)nameDict ["ns"], (string)nameDict ["name"]);
 
 				IMetricData mdata = null;
 				if (metricName.Name == MetricConstants.APDEX) {
@@ -42,22 +42,22 @@ namespace WelreRel.DotNetAgent.Metrics
 					mdata = metricManager.MetricDataFactory.CreateApdexMetricData (MetricConstants.APDEX);
 					((IApdexMetricData)mdata).UpdateMetricData (
 						//values: rt, minrt, maxrt, count, apdex, s, t, f
-						Convert.ToInt32 (value_array [5]),
-						Convert.ToInt32 (value_array [6]),
-						Convert.ToInt32 (value_array [7]),
-						(float)Convert.ToDouble (value_array [4]),
-						Convert.ToInt64 (value_array [0]),
-						Convert.ToInt64 (value_array [1]),
-						Convert.ToInt64 (value_array [2]),
-						Convert.ToInt64 (value_array [3]));
+						Convert.ToInt32 (values [5]),
+						Convert.ToInt32 (values [6]),
+						Convert.ToInt32 (values [7]),
+						(float)Convert.ToDouble (values [4]),
+						Convert.ToInt64 (values [0]),
+						Convert.ToInt64 (values [1]),
+						Convert.ToInt64 (values [2]),
+						Convert.ToInt64 (values [3]));
 				} else {
 					// Response-time values are read by position: sum, min, max, count.
 					mdata = metricManager.MetricDataFactory.CreateResponseTimeMetricData (MetricConstants.TIME);
 					((IResponseTimeMetricData)mdata).UpdateMetricData (
-						Convert.ToInt64 (value_array [0]),
-						Convert.ToInt64 (value_array [1]),
-						Convert.ToInt64 (value_array [2]),
-						Convert.ToInt64 (value_array [3]));
+						Convert.ToInt64 (values [0]),
+						Convert.ToInt64 (values [1]),
+						Convert.ToInt64 (values [2]),
+						Convert.ToInt64 (values [3]));
 				}
 				AgentLogger.Instance.Log.DebugFormat ("MetricData after conversion {0}", mdata.ToString ());
 				// This may create a new entry or merge into an existing one; a null return when

@@ -104,18 +104,18 @@ namespace WelreRel.DotNetAgent.Metrics.MetricData
 		public override void AddJSONObject (IList<object> jsonList)
 		{
 
-			List<object> chunck1 = new List<object> ();
+			List<object> values = new List<object> ();
 
-			chunck1.Add (ResponseTime);
-			chunck1.Add (MinResponseTime);
-			chunck1.Add (MaxResponseTime);
-			chunck1.Add (Count);
-			chunck1.Add (Apdex);
-			chunck1.Add (Satisfied);
-			chunck1.Add (Toleration);
-			chunck1.Add (Frustrated);
+			values.Add (ResponseTime);
+			values.Add (MinResponseTime);
+			values.Add (MaxResponseTime);
+			values.Add (Count);
+			values.Add (Apdex);
+			values.Add (Satisfied);
+			values.Add (Toleration);
+			values.Add (Frustrated);
 
-			jsonList.Add (chunck1);
+			jsonList.Add (values);
 		}
 
 		/// <summary>

@@ -12,14 +12,14 @@ namespace WelreRel.DotNetAgent.Metrics.MetricData
 		public IMetricData CreateResponseTimeMetricData (String displayName)
 		{
 			IResponseTimeMetricData metricData = new ResponseTimeMetricData ();
-			((IMetricData)metricData).DisplayName = displayName;
+			metricData.DisplayName = displayName;
 			return metricData;
 		}
 
 		public IMetricData CreateApdexMetricData (String displayName)
 		{
 			IApdexMetricData metricData = new ApdexMetricData ();
-			((IMetricData)metricData).DisplayName = displayName;
+			metricData.DisplayName = displayName;
 			return metricData;
 		}
 	}

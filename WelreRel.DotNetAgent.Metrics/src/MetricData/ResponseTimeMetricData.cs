@@ -101,14 +101,14 @@ namespace WelreRel.DotNetAgent.Metrics.MetricData
 
 		public override void AddJSONObject (IList<object> jsonList)
 		{
-			List<object> chunck1 = new List<object> ();
+			List<object> values = new List<object> ();
 
-			chunck1.Add (ResponseTime);
-			chunck1.Add (MinResponseTime);
-			chunck1.Add (MaxResponseTime);
-			chunck1.Add (Count);
+			values.Add (ResponseTime);
+			values.Add (MinResponseTime);
+			values.Add (MaxResponseTime);
+			values.Add (Count);
 
-			jsonList.Add (chunck1);
+			jsonList.Add (values);
 		}
 
 		/// <summary>
