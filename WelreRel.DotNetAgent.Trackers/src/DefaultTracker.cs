@@ -102,8 +102,8 @@ namespace WelreRel.DotNetAgent.Trackers
 			
 			IMetric sequenceMetric;
 			// Atomic metric tracking
-			IMetricData apdexMetricData = metricManager.MetricDataFactory.CreateApdexMetricData("apdex");
-			sequenceMetric =  metricManager.GetMetric(rootTracker.SequenceName,"apdex" ,apdexMetricData, config);
+			IMetricData apdexMetricData = metricManager.MetricDataFactory.CreateApdexMetricData(Metrics.MetricConstants.APDEX);
+			sequenceMetric =  metricManager.GetMetric(rootTracker.SequenceName,Metrics.MetricConstants.APDEX ,apdexMetricData, config);
 			IMetricData mdata  = sequenceMetric.MetricData;
 			mdata.RecordData((long)Duration.TotalMilliseconds);
 			AgentLogger.Instance.Log.DebugFormat("MetricData recorded... {0}",mdata.ToString());

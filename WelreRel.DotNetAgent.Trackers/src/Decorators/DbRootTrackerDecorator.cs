@@ -83,8 +83,8 @@ namespace WelreRel.DotNetAgent.Trackers.Decorators
             var metricMgr = MetricsController.ActiveMetricManager;
             var metricToUpdate = metricMgr.GetMetric(GlobalMetrics.Instance.I_APDEX, config).MetricData;
             metricToUpdate.RecordData((long)Duration.TotalMilliseconds);
-            var metricData = metricMgr.MetricDataFactory.CreateApdexMetricData("apdex");
-            var normalizedMetric = metricMgr.GetMetric(rootTracker.SequenceName, "apdex", metricData, config);
+            var metricData = metricMgr.MetricDataFactory.CreateApdexMetricData(MetricConstants.APDEX);
+            var normalizedMetric = metricMgr.GetMetric(rootTracker.SequenceName, MetricConstants.APDEX, metricData, config);
             if (normalizedMetric != null)
             {
                 var normalizedMetricData = normalizedMetric.MetricData;

@@ -167,7 +167,7 @@ namespace WelreRel.DotNetAgent.Trackers.db
 				dbMetricInTCxnUri = "db/"+queryInfo.Operation.ToLower()+"/"+queryInfo.Table+"/"+dummyDB;
 			}
 			AgentLogger.Instance.Log.DebugFormat("DbCommand.. Sql: {0}, Oper: {1}, Table: {2}",queryInfo.Sql,queryInfo.Operation,queryInfo.Table);
-			IMetricData metricData = metricManager.MetricDataFactory.CreateResponseTimeMetricData("time");
+			IMetricData metricData = metricManager.MetricDataFactory.CreateResponseTimeMetricData(Metrics.MetricConstants.TIME);
 			
 			IMetric metric = metricManager.GetMetric(string.Empty, metricUri, metricData, config);
 			if (metric != null) {
@@ -176,7 +176,7 @@ namespace WelreRel.DotNetAgent.Trackers.db
 				metricManager.GetMetric(metric.MetricName, metric.MetricData, config);
 
 				
-				IMetricData mdataMetricContext  = metricManager.MetricDataFactory.CreateResponseTimeMetricData("time");
+				IMetricData mdataMetricContext  = metricManager.MetricDataFactory.CreateResponseTimeMetricData(Metrics.MetricConstants.TIME);
 				// The per-table metric is kept under the transaction's sequence name, so it is
 				// tracked per transaction.
 				IMetric metricTx = metricManager.GetMetric(rootTracker.SequenceName, dbMetricInTCxnUri, mdataMetricContext, config);
