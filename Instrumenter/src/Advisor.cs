@@ -132,7 +132,7 @@ namespace Instrumenter
         /// Returns false only for a remoting call message naming one of the agent's own control
         /// methods. A true result means the join point should be forwarded.
         /// </summary>
-        static bool IgnoreJoinPoint(Object arg1)
+        static bool CanForwardJoinPoint(Object arg1)
         {
             if (arg1 is IMethodCallMessage)
             {
@@ -174,7 +174,7 @@ namespace Instrumenter
                 // Remoting calls to the agent's start, stop, configuration and ID methods return
                 // before reaching the agent, so the agent does not trace its own control traffic.
                 // Only this two-argument overload applies the check.
-                if (!IgnoreJoinPoint(arg1))
+                if (!CanForwardJoinPoint(arg1))
                 {
                     return;
                 }

@@ -80,7 +80,7 @@ namespace Instrumenter
         {
             // Builds the array in the order Log expects, with the instance first and the method
             // name last.
-            Object[] args = new Object[] { this, (Object)arg1, (Object)arg2, "test" };
+            Object[] args = new Object[] { this, arg1, arg2, "test" };
             Log(args);
         }
         #endregion Test
