@@ -186,7 +186,7 @@ namespace WelreRel.DotNetAgent.Metrics
 					// A fixed marker metric is added to signal to the server that entries were
 					// dropped; isMetricStoreLimitReached keeps it to one insert per cycle.
 					string name = "db/0verf10w//";
-					string nameSpace = "0verf10w";
+					string nameSpace = BasicTypesConstants.OVERFLOW;
 					IMetric metric = new Metric (new MetricNameHolder (nameSpace, name), MetricDataFactory.CreateResponseTimeMetricData (MetricConstants.TIME));
 					metricDictionary[metric.MetricName.ToString()] = metric;
 				}
@@ -245,7 +245,7 @@ namespace WelreRel.DotNetAgent.Metrics
 
 		public string Operation {
 			get {
-				return "data";
+				return BasicTypesConstants.DATA;
 			}
 		}
 		#endregion
