@@ -20,7 +20,7 @@ namespace WelreRel.DotNetAgent.BasicTypes
         IAgentManager AgentManager { get; }
         IAgentConfig AgentConfig { get; }
         IAgentService AgentService { get; }
-        ISequenceTrackService SeqeunceTrackService { get; }
+        ISequenceTrackService SequenceTrackService { get; }
         IMetricDataService TrackMetricDataService { get; }
         IAgentCommunicationService CommunicationService { get; }
 

@@ -58,7 +58,7 @@ namespace WelreRel.DotNetAgent
         public IAgentManager AgentManager { get; private set; }
         public IAgentConfig AgentConfig { get; private set; }
         public IAgentService AgentService { get; private set; }
-        public ISequenceTrackService SeqeunceTrackService { get; private set; }
+        public ISequenceTrackService SequenceTrackService { get; private set; }
         public IMetricDataService TrackMetricDataService { get; private set; }
         public IAgentCommunicationService CommunicationService { get; private set; }
 
@@ -89,7 +89,7 @@ namespace WelreRel.DotNetAgent
             AgentLogger.Instance.Log.DebugFormat("Agent configuration: {0}", AgentConfig.PrintConfig());
 
             AgentManager = new DotNetAgentManager(this);
-            SeqeunceTrackService = new SequenceTrackService(this, AgentManager.SeqeunceTrackManager);
+            SequenceTrackService = new SequenceTrackService(this, AgentManager.SequenceTrackManager);
             TrackMetricDataService = new MetricDataService(this);
             AgentService = new AgentService(this, 0);
             CommunicationService = new InterProcessCommunicationService(this);

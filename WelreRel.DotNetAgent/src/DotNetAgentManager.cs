@@ -27,12 +27,12 @@ namespace WelreRel.DotNetAgent
         public DotNetAgentManager(DotNetAgent dotNetAgent)
         {
             this.dotNetAgent = dotNetAgent;
-            this.SeqeunceTrackManager = new SequenceTrackManager();
+            this.SequenceTrackManager = new SequenceTrackManager();
             TrackerFactory = new TrackerFactory();
             UrlFilter.Initialize(dotNetAgent.AgentConfig.TransactionSkipListening);
         }
 
-        public ISequenceTrackManager SeqeunceTrackManager { get; private set; }
+        public ISequenceTrackManager SequenceTrackManager { get; private set; }
 
         public ITrackerFactory TrackerFactory { get; private set; }
 

@@ -87,7 +87,7 @@ namespace WelreRel.DotNetAgent.Tests
             Request("/shop/slow.aspx", 300);
 
             Assert.Single(WaitForApdex("transaction/http/shop/slow.aspx"));
-            var traces = DotNetAgent.Instance.AgentManager.SeqeunceTrackManager;
+            var traces = DotNetAgent.Instance.AgentManager.SequenceTrackManager;
             for (int i = 0; i < 50 && traces.GetSequenceTrack("transaction/http/shop/slow.aspx") == null; i++)
             {
                 Thread.Sleep(100);

@@ -9,7 +9,7 @@ namespace WelreRel.DotNetAgent.BasicTypes.Managers
     /// </summary>
     public interface IAgentManager 
     {
-        ISequenceTrackManager SeqeunceTrackManager { get; }
+        ISequenceTrackManager SequenceTrackManager { get; }
         ITrackerFactory TrackerFactory { get; }
 
         void InvokeTracker(Object p);

@@ -9,7 +9,7 @@ namespace WelreRel.DotNetAgent.BasicTypes.Sequences
     /// </summary>
     public interface ISequenceProcessor : IProcessor
     {
-        ISequenceTrackManager SeqeunceTrackManager { get; }
+        ISequenceTrackManager SequenceTrackManager { get; }
         Object TransactionDetails { get; }
     }
 }

@@ -150,8 +150,7 @@ namespace WelreRel.DotNetAgent.Sequences
             }
             ClearHttpContextItem();
 
-            bool success = true;
-            return success;
+            return true;
         }
 
         private void ClearHttpContextItem()
@@ -295,7 +294,7 @@ namespace WelreRel.DotNetAgent.Sequences
 
             if (IsSlowSequence(agent.AgentConfig))
             {
-                agent.SeqeunceTrackService.FinishSequence(RootTracker);
+                agent.SequenceTrackService.FinishSequence(RootTracker);
             }
 
             // Runs after both reporting services have taken the root tracker.

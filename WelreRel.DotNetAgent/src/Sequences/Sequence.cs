@@ -77,13 +77,13 @@ namespace WelreRel.DotNetAgent.Sequences {
 		{
 			if (currentSequence != null) {
 				if (currentSequence.RootTracker != null) {
-					AgentLogger.Instance.Log.DebugFormat("Sequence is still alive. Root tracker seqname is {0}",(object) CurrentSequence.RootTracker.SequenceName);
+					AgentLogger.Instance.Log.DebugFormat("Sequence is still alive. Root tracker seqname is {0}", CurrentSequence.RootTracker.SequenceName);
 				} else {
 					AgentLogger.Instance.Log.Debug("current sequence is not null but its root tracker is null.");
 				}
 
 				if (currentSequence.TrackerAtStart != null) {
-					AgentLogger.Instance.Log.DebugFormat("Sequence is still alive. TrackerAtStart is {0}",(object) currentSequence.TrackerAtStart.Signature.MethodName);
+					AgentLogger.Instance.Log.DebugFormat("Sequence is still alive. TrackerAtStart is {0}", currentSequence.TrackerAtStart.Signature.MethodName);
 				} else {
 					AgentLogger.Instance.Log.Debug("current sequence is not null but its trackerAtStart is null.");
 				}
@@ -125,7 +125,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 		public bool StartTracker (ITracker tracker, ITrackerFactory trackerFactory, IAgent agent)
 		{
 			bool isRootCreated = false;
-			if (CallStack.Count > 500)
+			if (CallStack.Count > BasicTypesConstants.CALLSTACK_SIZE)
 			{
 				AgentLogger.Instance.Log.Warn("Callstack size exceeded.. Tracker will not be added to sequence..");
 				return true;
@@ -266,7 +266,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 				agent.TrackMetricDataService.FinishSequence(RootTracker);
 			}
 			if (IsSlowSequence(agent.AgentConfig)) {
-				agent.SeqeunceTrackService.FinishSequence(RootTracker);
+				agent.SequenceTrackService.FinishSequence(RootTracker);
 			}
 			ClearSequence();
 		}

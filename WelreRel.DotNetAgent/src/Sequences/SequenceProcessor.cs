@@ -1,3 +1,4 @@
+using WelreRel.DotNetAgent.BasicTypes;
 using WelreRel.DotNetAgent.BasicTypes.Config;
 using WelreRel.DotNetAgent.BasicTypes.Logging;
 using WelreRel.DotNetAgent.BasicTypes.Managers;
@@ -21,7 +22,7 @@ namespace WelreRel.DotNetAgent.Sequences
             RootTracker = sequence.RootTracker;
             SequenceName = sequence.RootTracker.SequenceName;
             TransactionDetails = new Dictionary<string, object>();
-            SeqeunceTrackManager = seqTrackManager;
+            SequenceTrackManager = seqTrackManager;
         }
 
         public string SequenceName { get; private set; }
@@ -34,11 +35,11 @@ namespace WelreRel.DotNetAgent.Sequences
         {
             try
             {
-                var curSeqTrack = SeqeunceTrackManager.GetSequenceTrack(SequenceName);
+                var curSeqTrack = SequenceTrackManager.GetSequenceTrack(SequenceName);
 
                 // New names are refused once 50 distinct traces exist. Names already stored can
                 // still be replaced by a slower trace.
-                if (curSeqTrack == null && SeqeunceTrackManager.STCount >= 50)
+                if (curSeqTrack == null && SequenceTrackManager.STCount >= BasicTypesConstants.TRACK_COUNT)
                 {
                     throw new Exception("Sequence track limit exceeded");
                 }
@@ -51,7 +52,7 @@ namespace WelreRel.DotNetAgent.Sequences
                     // The details dictionary is the empty one made in the constructor, not the
                     // sequence's TransactionDetails.
                     curSeqTrack = new SequenceTrack(SequenceName, RootTracker, TransactionDetails as Dictionary<string, object>);
-                    SeqeunceTrackManager.StoreSequenceTrack(SequenceName, curSeqTrack, config);
+                    SequenceTrackManager.StoreSequenceTrack(SequenceName, curSeqTrack, config);
                 }
             }
             catch(Exception ex)
@@ -61,7 +62,7 @@ namespace WelreRel.DotNetAgent.Sequences
             }
         }
         
-        public ISequenceTrackManager SeqeunceTrackManager
+        public ISequenceTrackManager SequenceTrackManager
         {
             get;
             private set;

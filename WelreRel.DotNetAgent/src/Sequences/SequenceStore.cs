@@ -91,11 +91,11 @@ namespace WelreRel.DotNetAgent.Sequences {
 			subJsonList.Add (this.duration);
 			subJsonList.Add (this.exclusive);
 			subJsonList.Add (this.details);
-			IList<object> chdns = new List<object> ();
+			IList<object> childItems = new List<object> ();
 			foreach (SequenceTrackItem item in this.children) {
-				item.AddJSONObject (chdns);
+				item.AddJSONObject (childItems);
 			}
-			subJsonList.Add (chdns);
+			subJsonList.Add (childItems);
 			jsonList.Add (subJsonList);
 		}
 
@@ -158,7 +158,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 			}
 		}
 		
-		#region ISequenceTrack implementatio
+		#region ISequenceTrack implementation
 		
 		/// <summary>
 		/// Must run before Write or AddJSONObject, otherwise only the details are emitted.
@@ -281,7 +281,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 				if (!isTraceStoreLimitReached) {
 					AgentLogger.Instance.Log.WarnFormat ("Sequence not created..! Sequence store capacity reached. {0}", this.sequenceTracks.Count.ToString ());
 					isTraceStoreLimitReached = true;
-					var overFlowKey = "0verf10w";
+					var overFlowKey = BasicTypesConstants.OVERFLOW;
 					ISequenceTrack overflowSq = new SequenceTrack(overFlowKey, null, new Dictionary<string, object>());
 					this.sequenceTracks [overFlowKey] = overflowSq;
 				}
@@ -293,7 +293,6 @@ namespace WelreRel.DotNetAgent.Sequences {
 		public List<IProtocolWriter> GetSequenceTracesToSend ()
 		{
 			List<IProtocolWriter> sqList = new List<IProtocolWriter> ();
-			int count = this.sequenceTracks.Count;
 			foreach (ISequenceTrack sq in this.sequenceTracks.Values) {
 				sqList.Add (sq);
 			}
@@ -337,7 +336,7 @@ namespace WelreRel.DotNetAgent.Sequences {
 
 		public string Operation {
 			get {
-				return "trace";
+				return BasicTypesConstants.TRACE;
 			}
 		}
 		#endregion

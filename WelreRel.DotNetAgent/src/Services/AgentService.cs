@@ -91,11 +91,11 @@ namespace WelreRel.DotNetAgent.Services
         {
             if (agent != null && agent.CommunicationService is ISender)
             {
-                (agent.CommunicationService as ISender).Send(agent.AgentManager.SeqeunceTrackManager, param);
+                (agent.CommunicationService as ISender).Send(agent.AgentManager.SequenceTrackManager, param);
             }
             // The tracks are cleared even when no ISender is present, so tracks from that cycle
             // are dropped, not kept for later.
-            agent.AgentManager.SeqeunceTrackManager.Clear();
+            agent.AgentManager.SequenceTrackManager.Clear();
         }
 
         private void SendMetrics(object param)
