@@ -92,7 +92,6 @@ namespace WelreRel.DotNetAgent
                 HttpApplication app = sender as HttpApplication;
                 AgentLogger.Instance.Log.DebugFormat("URL in beginRequest {0}", app.Request.Url.ToString());
                 AgentLogger.Instance.Log.DebugFormat("URL in beginRequest context {0}", app.Context.Request.Url.AbsolutePath);
-                HttpContext context = app.Context;
                 ISequence seq = Sequence.CurSequence;
                 // A tracker already on the stack means nested or repeated BeginRequest; no second
                 // HTTP tracker is started.
@@ -140,7 +139,6 @@ namespace WelreRel.DotNetAgent
                 AgentLogger.Instance.Log.Debug("End request");
                 AgentLogger.Instance.Log.DebugFormat("URL in beginRequest {0}", app.Request.Url.ToString());
                 AgentLogger.Instance.Log.DebugFormat("URL in beginRequest context {0}", app.Context.Request.Url.AbsolutePath);
-                HttpContext context = app.Context;
                 ISequence seq = Sequence.CurrentSequence;
 
                 if (seq != null)

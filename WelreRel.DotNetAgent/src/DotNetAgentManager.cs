@@ -65,14 +65,14 @@ namespace WelreRel.DotNetAgent
         {
             try
             {
-                IJointPointSignature jsp = new JointPointSignature(p);
+                IJointPointSignature jps = new JointPointSignature(p);
                 ISequence curSeq = Sequence.CurSequence;
                 if (curSeq == null)
                 {
                     AgentLogger.Instance.Log.Error("Sequence not created. Sequence is null");
                     return;
                 }
-                ITracker tracker = TrackerFactory.CreateTracker(curSeq, jsp, dotNetAgent.AgentConfig);
+                ITracker tracker = TrackerFactory.CreateTracker(curSeq, jps, dotNetAgent.AgentConfig);
                 if (tracker == null)
                 {
                     AgentLogger.Instance.Log.Error("tracker is not created. tracker is null");

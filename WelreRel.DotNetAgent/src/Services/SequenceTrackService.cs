@@ -102,7 +102,7 @@ namespace WelreRel.DotNetAgent.Services
 
                 // Holds at most 50 distinct sequence names; a new name past that throws and is
                 // logged, while names already held can still be replaced.
-                if(curSeqTrack == null && SequenceTrackManager.STCount>=50)
+                if(curSeqTrack == null && SequenceTrackManager.STCount>=BasicTypesConstants.TRACK_COUNT)
                 {
                     throw new Exception("Sequence track limit exceeded");
                 }
