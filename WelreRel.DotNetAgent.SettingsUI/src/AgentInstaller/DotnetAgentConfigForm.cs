@@ -7,6 +7,7 @@ using WelreRel.DotNetAgent.SettingsUI;
 using WelreRel.DotNetAgent.Util.Config;
 using WelreRel.DotNetAgent.Logging;
 using WelreRel.DotNetAgent.Util;
+using WelreRel.DotNetAgent.BasicTypes;
 
 namespace AgentInstaller
 {
@@ -885,7 +886,7 @@ namespace AgentInstaller
                 string strLogLevel = config.LogLevel;
                 if (string.IsNullOrEmpty(strLogLevel))
                 {
-                    strLogLevel = "INFO";
+                    strLogLevel = BasicTypesConstants.LOG_LEVEL_DV;
                 }
 
                 // The match is by item text. It selects only when a localized log-level label
@@ -927,10 +928,10 @@ namespace AgentInstaller
                 textBoxtraceCollRestInterval.Text = Convert.ToString(config.TraceCollectionRestInterval);
                 
             }
-            catch (Exception _e)
+            catch (Exception ex)
             {
-                AgentLogger.Instance.Log.CriticalErrorFormat("Exception while reading config file. {0}", _e.Message);
-                AgentLogger.Instance.Log.CriticalErrorFormat("st: {0}", _e.StackTrace.ToString());
+                AgentLogger.Instance.Log.CriticalErrorFormat("Exception while reading config file. {0}", ex.Message);
+                AgentLogger.Instance.Log.CriticalErrorFormat("st: {0}", ex.StackTrace.ToString());
             }
         }     
 
@@ -953,20 +954,20 @@ namespace AgentInstaller
             {
                 // The license key is never normalized in the second pass below.
                 properties["license.key"] = textBoxLicenseKey.Text;
-                properties["application.name"] = textBoxAppName.Text.ToString();
-                properties["apm.host"] = textBoxApmHost.Text.ToString();
-                properties["apm.port"] = textBoxApmPort.Text.ToString();
-                properties["apdex.threshold"] = textBoxApdexThreshold.Text.ToString();
+                properties["application.name"] = textBoxAppName.Text;
+                properties["apm.host"] = textBoxApmHost.Text;
+                properties["apm.port"] = textBoxApmPort.Text;
+                properties["apdex.threshold"] = textBoxApdexThreshold.Text;
                 properties["transaction.trace.enabled"] = checkBoxEnableSlowTransaction.Checked.ToString();
-                properties["transaction.trace.threshold"] = textBoxTransactionTraceThreshold.Text.ToString();
+                properties["transaction.trace.threshold"] = textBoxTransactionTraceThreshold.Text;
                 // This stores the displayed item text, so the saved level is the localized label.
                 properties["apminsight.log.level"] = logs_comboBox.SelectedItem.ToString();
                 properties["enable.logs"] = enableLogsCheckBox.Checked.ToString();
-                properties["apminsight.log.dir"] = textBox_LogDir.Text.ToString();
-                properties["transaction.trace.sql.stacktrace.threshold"] = textBoxSqlStThreshold.Text.ToString();
+                properties["apminsight.log.dir"] = textBox_LogDir.Text;
+                properties["transaction.trace.sql.stacktrace.threshold"] = textBoxSqlStThreshold.Text;
                 properties["sql.capture.enabled"] = checkBoxsqlSt.Checked.ToString();
-                properties["track.metric.interval"] = trackMetricInervalText.Text.ToString();
-                properties["data.collection.interval"] = dataCollectionIntervalText.Text.ToString();
+                properties["track.metric.interval"] = trackMetricInervalText.Text;
+                properties["data.collection.interval"] = dataCollectionIntervalText.Text;
                 properties["apm.protocol.https"] = useHttpsCheckBox.Checked.ToString();
 
                 properties["behind.proxy"] = behindProxyCheckBox.Checked.ToString();
@@ -974,15 +975,15 @@ namespace AgentInstaller
                 // UI. Only the checked branch writes them.
                 if (behindProxyCheckBox.Checked)
                 {
-                    properties["proxy.server.host"] = proxyHostTextBox.Text.ToString();
-                    properties["proxy.server.port"] = proxyPortTextBox.Text.ToString();
-                    properties["proxy.auth.username"] = proxyUsernameTextBox.Text.ToString();
+                    properties["proxy.server.host"] = proxyHostTextBox.Text;
+                    properties["proxy.server.port"] = proxyPortTextBox.Text;
+                    properties["proxy.auth.username"] = proxyUsernameTextBox.Text;
 
                     string encryptedPassword = string.Empty;
                     // An empty password is written as an empty value instead of being encrypted.
-                    if (!string.IsNullOrEmpty(proxyPasswordTextBox.Text.ToString()))
+                    if (!string.IsNullOrEmpty(proxyPasswordTextBox.Text))
                     {
-                        encryptedPassword = PasswordConverter.EncryptPassword(proxyPasswordTextBox.Text.ToString());
+                        encryptedPassword = PasswordConverter.EncryptPassword(proxyPasswordTextBox.Text);
                     }
                     properties["proxy.auth.password"] = encryptedPassword;
                 }
@@ -1001,10 +1002,10 @@ namespace AgentInstaller
                 // These four values are written as typed. Unlike the keys below, they get no
                 // normalization pass.
                 if (checkBoxEnableMetricCollThreshold.Checked) {
-                    properties["metric.collection.threshold"] = textBoxMetricCollThreshold.Text.ToString();
-                    properties["metric.collection.rest.interval"] = textBoxMetricCollRestInterval.Text.ToString();
-                    properties["trace.collection.threshold"] = textBoxTraceCollThreshold.Text.ToString();
-                    properties["trace.collection.rest.interval"] = textBoxtraceCollRestInterval.Text.ToString();
+                    properties["metric.collection.threshold"] = textBoxMetricCollThreshold.Text;
+                    properties["metric.collection.rest.interval"] = textBoxMetricCollRestInterval.Text;
+                    properties["trace.collection.threshold"] = textBoxTraceCollThreshold.Text;
+                    properties["trace.collection.rest.interval"] = textBoxtraceCollRestInterval.Text;
                 }
                 else
                 {
@@ -1017,27 +1018,27 @@ namespace AgentInstaller
                 // Re-reading replaces each typed value with the reader's typed result or its
                 // fallback. For example, the port becomes the GetIntProperty result, and 9090 is
                 // its fallback. Thresholds stay in seconds, as entered.
-                PropertyFileReader PropertyFile = new PropertyFileReader(properties);
-                properties["application.name"] = PropertyFile.GetStringProperty("application.name", ".NET Application");
-                properties["apm.host"] = PropertyFile.GetStringProperty("apm.host", "localhost");
-                properties["apm.port"] = PropertyFile.GetIntProperty("apm.port", 9090).ToString();
-                properties["apdex.threshold"] = PropertyFile.GetFloatProperty("apdex.threshold", 0.5f).ToString();
-                properties["transaction.trace.enabled"] = PropertyFile.GetBooleanProperty("transaction.trace.enabled", false).ToString();
-                properties["transaction.trace.threshold"] = PropertyFile.GetFloatProperty("transaction.trace.threshold", 2).ToString();
-                properties["apminsight.log.level"] = PropertyFile.GetStringProperty("apminsight.log.level", "INFO");
-                properties["transaction.trace.sql.stacktrace.threshold"] = PropertyFile.GetFloatProperty("transaction.trace.sql.stacktrace.threshold", 1).ToString();
-                properties["sql.capture.enabled"] = PropertyFile.GetBooleanProperty("sql.capture.enabled", false).ToString();
-                properties["track.metric.interval"] = PropertyFile.GetFloatProperty("track.metric.interval", 50).ToString();
-                properties["data.collection.interval"] = PropertyFile.GetFloatProperty("data.collection.interval", 60).ToString();
-                properties["apm.protocol.https"] = PropertyFile.GetBooleanProperty("apm.protocol.https", false).ToString();
-                properties["behind.proxy"] = PropertyFile.GetBooleanProperty("behind.proxy", false).ToString();
+                PropertyFileReader propertyFile = new PropertyFileReader(properties);
+                properties["application.name"] = propertyFile.GetStringProperty("application.name", BasicTypesConstants.APPLICATION_NAME_DV);
+                properties["apm.host"] = propertyFile.GetStringProperty("apm.host", BasicTypesConstants.APM_HOST_DV);
+                properties["apm.port"] = propertyFile.GetIntProperty("apm.port", BasicTypesConstants.APM_PORT_DV).ToString();
+                properties["apdex.threshold"] = propertyFile.GetFloatProperty("apdex.threshold", BasicTypesConstants.APDEX_THRESHOLD_DV).ToString();
+                properties["transaction.trace.enabled"] = propertyFile.GetBooleanProperty("transaction.trace.enabled", BasicTypesConstants.TRANSACTION_TRACE_ENABLED_DV).ToString();
+                properties["transaction.trace.threshold"] = propertyFile.GetFloatProperty("transaction.trace.threshold", BasicTypesConstants.TRANSACTION_TRACE_THRESHOLD_DV).ToString();
+                properties["apminsight.log.level"] = propertyFile.GetStringProperty("apminsight.log.level", BasicTypesConstants.LOG_LEVEL_DV);
+                properties["transaction.trace.sql.stacktrace.threshold"] = propertyFile.GetFloatProperty("transaction.trace.sql.stacktrace.threshold", BasicTypesConstants.SQL_STACKTRACE_THRESHOLD_DV).ToString();
+                properties["sql.capture.enabled"] = propertyFile.GetBooleanProperty("sql.capture.enabled", BasicTypesConstants.SQL_CAPTURE_ENABLED_DV).ToString();
+                properties["track.metric.interval"] = propertyFile.GetFloatProperty("track.metric.interval", BasicTypesConstants.TRACK_METRIC_INTERVAL_DV).ToString();
+                properties["data.collection.interval"] = propertyFile.GetFloatProperty("data.collection.interval", BasicTypesConstants.DATA_COLLECTION_INTERVAL_DV).ToString();
+                properties["apm.protocol.https"] = propertyFile.GetBooleanProperty("apm.protocol.https", BasicTypesConstants.APM_PROTOCOL_HTTPS_DV).ToString();
+                properties["behind.proxy"] = propertyFile.GetBooleanProperty("behind.proxy", BasicTypesConstants.BEHIND_PROXY_DV).ToString();
 
 
             }
-            catch (Exception _e)
+            catch (Exception ex)
             {
-                AgentLogger.Instance.Log.CriticalErrorFormat("Exception while reading config file. {0}", _e.Message);
-                AgentLogger.Instance.Log.CriticalErrorFormat("st: {0}", _e.StackTrace.ToString());
+                AgentLogger.Instance.Log.CriticalErrorFormat("Exception while reading config file. {0}", ex.Message);
+                AgentLogger.Instance.Log.CriticalErrorFormat("st: {0}", ex.StackTrace.ToString());
             }
             // This runs outside the try, so properties are written with whatever was set before
             // any exception.
@@ -1064,9 +1065,9 @@ namespace AgentInstaller
                 {
                     propertyFileWriter.ReplaceProperties(configFilePath);
                 }
-                catch (Exception _e)
+                catch (Exception ex)
                 {
-                    MessageBox.Show("Settings not saved: " + _e.Message);
+                    MessageBox.Show("Settings not saved: " + ex.Message);
                     return;
                 }
 
@@ -1091,10 +1092,10 @@ namespace AgentInstaller
                 }
 
             }
-            catch (Exception _e)
+            catch (Exception ex)
             {
-                AgentLogger.Instance.Log.CriticalErrorFormat("Exception while writing to file. {0}", _e.Message);
-                AgentLogger.Instance.Log.CriticalErrorFormat("st: {0}", _e.StackTrace.ToString());
+                AgentLogger.Instance.Log.CriticalErrorFormat("Exception while writing to file. {0}", ex.Message);
+                AgentLogger.Instance.Log.CriticalErrorFormat("st: {0}", ex.StackTrace.ToString());
             }
         }
 
@@ -1234,8 +1235,7 @@ namespace AgentInstaller
                 // This resolves to AgentLogs under the install path, using the same 32/64-bit
                 // variable choice as the config file.
                 string envPath = System.Environment.GetEnvironmentVariable((IntPtr.Size == 8) ? "APM_INSIGHT_NET_INS_PATHx64" : "APM_INSIGHT_NET_INS_PATHx86", EnvironmentVariableTarget.Machine);
-                string defaultConfigLocation = envPath + "\\AgentLogs";
-                return defaultConfigLocation;
+                return envPath + "\\AgentLogs";
             }
         }
 

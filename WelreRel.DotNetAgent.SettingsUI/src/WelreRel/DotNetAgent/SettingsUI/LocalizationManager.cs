@@ -11,58 +11,58 @@ namespace WelreRel.DotNetAgent.SettingsUI
 	/// </summary>
 	public class LocalizationManager
 	{
-		private static String language_Region;
+		private static String languageRegion;
 
 		private static ResourceManager resourceManager;
 
 		public static String GetString (String key)
 		{
-			if (language_Region == null)
+			if (languageRegion == null)
 			{
 				{
-					String Language = CultureInfo.CurrentCulture.Parent.Name;
-					String Region = RegionInfo.CurrentRegion.Name;
+					String language = CultureInfo.CurrentCulture.Parent.Name;
+					String region = RegionInfo.CurrentRegion.Name;
 
 					// Any language not matched below is replaced by "en.US.".
-					language_Region = Language + "."+Region + ".";
+					languageRegion = language + "."+region + ".";
 
 				    // Tests the parent culture name, so every zh or en region collapses to one
 				    // prefix.
-				    if (Language.StartsWith("zh"))
+				    if (language.StartsWith("zh"))
 				    {
-					    language_Region = "zh.CN."; // default support for sg region
+					    languageRegion = "zh.CN."; // default support for sg region
 				    }
-				    else if (Language.StartsWith("en"))
+				    else if (language.StartsWith("en"))
 				    {
-					    language_Region = "en.US.";  // default support for au region
+					    languageRegion = "en.US.";  // default support for au region
 				    }
-				    else if (language_Region.StartsWith("ja"))
+				    else if (languageRegion.StartsWith("ja"))
 				    {
-					    language_Region = "ja.JP.";
+					    languageRegion = "ja.JP.";
 				    }
-				    else if (language_Region.StartsWith("fr"))
+				    else if (languageRegion.StartsWith("fr"))
 				    {
-					    language_Region = "fr.FR.";
+					    languageRegion = "fr.FR.";
 				    }
-				    else if (language_Region.StartsWith("de"))
+				    else if (languageRegion.StartsWith("de"))
 				    {
-					    language_Region = "de.DE.";
+					    languageRegion = "de.DE.";
 				    }
-				    else if (language_Region.StartsWith("es"))
+				    else if (languageRegion.StartsWith("es"))
 				    {
-					    language_Region = "es.ES.";
+					    languageRegion = "es.ES.";
 				    }
-				    else if (language_Region.StartsWith("nl"))
+				    else if (languageRegion.StartsWith("nl"))
 				    {
-					    language_Region = "nl.NL.";
+					    languageRegion = "nl.NL.";
 				    }
-				    else if (language_Region.StartsWith("ar"))
+				    else if (languageRegion.StartsWith("ar"))
 				    {
-					    language_Region = "ar.SA.";
+					    languageRegion = "ar.SA.";
 				    }
 				    else
 				    {
-					    language_Region = "en.US.";  // default en
+					    languageRegion = "en.US.";  // default en
 				    }
 				}
 				
@@ -76,13 +76,13 @@ namespace WelreRel.DotNetAgent.SettingsUI
 			// Shows the raw key when the resource manager could not be created.
 			if (resourceManager == null) return key;
 
-			String properyValue = resourceManager.GetString(language_Region+key);
+			String propertyValue = resourceManager.GetString(languageRegion+key);
 			// An empty or missing prefixed entry falls back to the plain key name.
-			if(string.IsNullOrEmpty(properyValue))
+			if(string.IsNullOrEmpty(propertyValue))
 			{
-				properyValue = resourceManager.GetString(key);
+				propertyValue = resourceManager.GetString(key);
 			}
-			return properyValue;
+			return propertyValue;
 		}
 
 	}	
