@@ -32,7 +32,7 @@ namespace WelreRel.DotNetAgent.WindowsService
 
         private string regsvrPath = AgentUtility.REGSVRPATH_X64;
 
-        private string configfile;
+        private string configFile;
 
         private string installFilePath = string.Empty;
 
@@ -78,10 +78,10 @@ namespace WelreRel.DotNetAgent.WindowsService
 
                 string confFile = installFilePath + @"\DotNetAgent\apminsight.conf";
 
-                // If the file is missing, configfile keeps its previous value, which may be null.
+                // If the file is missing, configFile keeps its previous value, which may be null.
                 if (File.Exists(confFile))
                 {
-                    configfile = confFile;
+                    configFile = confFile;
                 }
             }
         }
@@ -167,7 +167,7 @@ namespace WelreRel.DotNetAgent.WindowsService
                 CloseTimeout= TimeSpan.MaxValue,
                 OpenTimeout= TimeSpan.MaxValue,
                 MaxConnections= int.MaxValue,
-                MaxReceivedMessageSize = 2147483647,
+                MaxReceivedMessageSize = int.MaxValue,
                 MaxBufferSize = int.MaxValue,
                 MaxBufferPoolSize = long.MaxValue
             }, IntPtr.Size == 8 ? "net.pipe://localhost/DotNetAgentService/x64" : "net.pipe://localhost/DotNetAgentService/x86");
@@ -177,14 +177,14 @@ namespace WelreRel.DotNetAgent.WindowsService
             host.UnknownMessageReceived += new EventHandler<UnknownMessageReceivedEventArgs>(host_UnknownMessageReceived);
             host.Open();
 
-            // SingletonInstance is the object passed in above. configfile may still be null if
+            // SingletonInstance is the object passed in above. configFile may still be null if
             // ConfigFile was never set or apminsight.conf was missing.
             var instance = host.SingletonInstance;
 
             if (instance != null)
             {
                 DotNetAgentService agentService = instance as DotNetAgentService;
-                agentService.InitializeConfiguration(configfile);
+                agentService.InitializeConfiguration(configFile);
             }
         }
 
