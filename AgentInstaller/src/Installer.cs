@@ -127,27 +127,27 @@ namespace AgentInstaller
                 // Quoted so regsvr32 receives the whole path even when the install folder contains
                 // spaces.
                 fullpath = "\"" + fullpath + "\"";
-                string regsvr_path = string.Empty;
+                string regsvrPath = string.Empty;
                 // A 32-bit process on a 64-bit OS uses the x86 registration tool; every other case
                 // uses the x64 constant.
                 if (ProcessUtility.Is64BitOperatingSystem)
                 {
                     if (ProcessUtility.Is64BitProcess)
                     {
-                        regsvr_path = AgentUtility.REGSVRPATH_X64;
+                        regsvrPath = AgentUtility.REGSVRPATH_X64;
                     }
                     else
                     {
-                        regsvr_path = AgentUtility.REGSVRPATH_X86;
+                        regsvrPath = AgentUtility.REGSVRPATH_X86;
                     }
                 }
                 else
                 {
-                    regsvr_path = AgentUtility.REGSVRPATH_X64;
+                    regsvrPath = AgentUtility.REGSVRPATH_X64;
                 }
                 // Leading space and the quotes added above keep a path containing spaces as one
                 // argument; -s keeps regsvr32 silent so no dialog blocks setup.
-                Process p = Process.Start(regsvr_path, " -s " + fullpath);
+                Process p = Process.Start(regsvrPath, " -s " + fullpath);
                 
                 while (!p.HasExited);
             }
