@@ -29,8 +29,6 @@ namespace WelreRel.DotNetAgent.Trackers
         /// <returns></returns>
         public ITracker CreateTracker(ISequence sequence, IJointPointSignature jointPointSignature, IAgentConfig config)
         {
-            ITracker tracker;
-
             // Any exception while building a tracker is logged and the method falls through to
             // return null, so the intercepted call is never broken by the factory.
             try
@@ -39,22 +37,19 @@ namespace WelreRel.DotNetAgent.Trackers
                 if (CanCreateHttpTracker(jointPointSignature))
                 {
                     // Every tracker is built with a null metric manager.
-                    tracker = CreateProcessRequestHttpTracker(sequence, jointPointSignature, null);
-                    return tracker;
+                    return CreateProcessRequestHttpTracker(sequence, jointPointSignature, null);
                 }
                 //Check if it is a dbcommand tracker
                 if (CanCreateDbTracker(jointPointSignature))
                 {
                     // This can still return null when SQL capture is turned off in config, and
                     // that null is returned without trying the web service checks.
-                    tracker = CreateDbCommandTracker(sequence, jointPointSignature, null, config);
-                    return tracker;
+                    return CreateDbCommandTracker(sequence, jointPointSignature, null, config);
                 }
                 //check if it is a web service tracker
                 if (CanCreateWebServiceTracker(jointPointSignature))
                 {
-                    tracker = CreateWebServiceTracker(sequence, jointPointSignature, null);
-                    return tracker;
+                    return CreateWebServiceTracker(sequence, jointPointSignature, null);
                 }
             }
             catch (Exception e)
@@ -316,8 +311,7 @@ namespace WelreRel.DotNetAgent.Trackers
 
         private static ITracker CreateDefaultTracker(ISequence sequence, IJointPointSignature jointPointSignature, IMetricManager metricManager)
         {
-            ITracker tracker = new DefaultTracker(sequence, jointPointSignature, metricManager);
-            return tracker;
+            return new DefaultTracker(sequence, jointPointSignature, metricManager);
         }       
     }
 }
