@@ -352,8 +352,7 @@ namespace WelreRel.DotNetAgent.Communication
             Dictionary<string, object> dict = new Dictionary<string, object>();
             dict["agent_info"] = GetAgentInfo(applicationName);
             dict["environment"] = GetEnvironmentInfo();
-            Dictionary<string,object> configMap = GetConfigurationMap();
-            dict["custom_config_info"] = configMap;
+            dict["custom_config_info"] = GetConfigurationMap();
             return dict;
         }
 
@@ -381,8 +380,7 @@ namespace WelreRel.DotNetAgent.Communication
             agentInfo["application.name"] = applicationName;
             agentInfo["hostname"] = System.Net.Dns.GetHostName();
             agentInfo["agent.version"] = "1.2";
-            int serverPort = AgentConfig.AgentServerPort;
-            agentInfo["port"] = serverPort;
+            agentInfo["port"] = AgentConfig.AgentServerPort;
 
             return agentInfo;
         }
@@ -438,8 +436,7 @@ namespace WelreRel.DotNetAgent.Communication
         {
             AgentLogger.Instance.Log.DebugFormat("Data is {0}", data != null);
             AgentLogger.Instance.Log.DebugFormat("Data {0}", data != null ? data.GetType() : null);
-            String operation = "data";
-            return Send(operation, data, null);
+            return Send("data", data, null);
         }
 
         public override ICommunicationStatus Send(String operation, object data, object addnInfo)
